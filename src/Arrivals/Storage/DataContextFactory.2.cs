@@ -1,0 +1,20 @@
+using System.IO;
+
+namespace Brarovo.Front.Api.Arrivals.Storage
+{
+    public class DataContextFactory
+    {
+        public const string FileName = "data.json";
+        private readonly string fileFolder;
+
+        public DataContextFactory(string fileFolder)
+        {
+            this.fileFolder = fileFolder;
+        }
+
+        public IDataContext GetDataContext()
+        {
+            return new FileDataContext(Path.Combine(fileFolder, FileName));
+        }
+    }
+}
