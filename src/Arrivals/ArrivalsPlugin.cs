@@ -118,11 +118,11 @@ namespace Brarovo.Front.Api.Arrivals
 
         /// <summary>
         /// This uses the same Startup as the main host, so Startup.Configure runs once per host.
-        /// The content root is wwwroot\legacy under the plugin folder.
+        /// The content root is wwwroot/legacy under the plugin folder.
         /// </summary>
         public static IWebHost CreateLegacyWebHost(Settings.AppSettings appSettings)
         {
-            var pathToContentRoot = Path.GetDirectoryName(Assembly.GetEntryAssembly()?.Location ?? Assembly.GetExecutingAssembly().Location) + @"\wwwroot\legacy";
+            var pathToContentRoot = Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly()?.Location ?? Assembly.GetExecutingAssembly().Location), "wwwroot", "legacy");
             var serviceAddress = appSettings.LegacyServiceAddress;
             return new WebHostBuilder()
                 .UseKestrel()
@@ -203,6 +203,9 @@ namespace Brarovo.Front.Api.Arrivals
             services.AddSingleton<OrderAppearanceStore>();
             services.AddSingleton<OrderStatusChangeStore>();
             services.AddSingleton<Services.Interfaces.IRestaurantSettingsProvider, RestaurantSettingsProvider>();
+            services.AddSingleton<Services.OrderSelection.ScreenOrderSelector>();
+            services.AddSingleton(_ => Services.OrderSelection.DisplayOrderLog.Instance);
+            services.AddSingleton(_ => ClientSnapshotLog.Instance);
 
             // Both hosts get a factory for the same data folder, so they read and write the same
             // data.json.
@@ -264,11 +267,8 @@ namespace Brarovo.Front.Api.Arrivals
             {
                 routes.MapHub<ArrivalsScreenHub>("/api/hubs/arrivalsScreen", conf =>
                 {
-                    var options = new HttpConnectionDispatcherOptions()
-                    {
-                        ApplicationMaxBufferSize = long.MaxValue,
-                        TransportMaxBufferSize = long.MaxValue
-                    };
+                    conf.ApplicationMaxBufferSize = long.MaxValue;
+                    conf.TransportMaxBufferSize = long.MaxValue;
                 });
             });
             app.UseMvc(routes =>

@@ -43,14 +43,14 @@ namespace Brarovo.Front.Api.Arrivals.Hubs
         }
 
         /// <summary>
-        /// Settings are pushed with force only when the update reports Success; any other result
+        /// Settings are pushed with force only when the update reports Applied; any other result
         /// sends the caller nothing.
         /// </summary>
         public async Task RequestForceUpdate()
         {
             var result = settingsService.UpdateSettingsByRequest(true);
             PluginContext.Log.Info($"RequestForceUpdate from client: {result.ToString()}");
-            if (result == SettingsService.SettingsUpdateResult.Success)
+            if (result == SettingsService.SettingsUpdateResult.Applied)
             {
                 await Clients.Caller.ArrivalsTerminalSettingsUpdated(terminalSettings,force:true);
             }

@@ -5,6 +5,11 @@ namespace Brarovo.Front.Api.Arrivals.Models
 {
     public class ArrivalsScreen
     {
+        /// <summary>
+        /// The one screen of the process, shared by both web hosts.
+        /// </summary>
+        public static ArrivalsScreen Instance { get; } = new ArrivalsScreen();
+
         public List<Order> Orders { get; set; }
         public int ScreenRotation { get; set; }
 

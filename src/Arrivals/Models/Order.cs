@@ -36,6 +36,7 @@ namespace Brarovo.Front.Api.Arrivals.Models
         public string BalancerStatus { get; set; }
         public string DeliveryStatusName { get; set; }
         public string KitchenStatusName { get; set; }
+        public string KitchenStatusDisplay { get; set; }
         /// <summary>
         /// Items and ExternalData start empty, so callers can add to them without null checks
         /// unless a deserializer assigns null.

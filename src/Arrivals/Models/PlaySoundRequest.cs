@@ -14,5 +14,13 @@ namespace Brarovo.Front.Api.Arrivals.Models {
         public string Code {
             get; set;
         }
+
+        public string OrderId {
+            get; set;
+        }
+
+        public string KitchenOrderId {
+            get; set;
+        }
     }
 }

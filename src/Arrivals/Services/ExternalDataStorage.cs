@@ -7,7 +7,6 @@
  */
 using System;
 using Newtonsoft.Json;
-using Brarovo.Front.Api.Arrivals.Extensions;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;

@@ -75,8 +75,8 @@ namespace Brarovo.Front.Api.Arrivals.Services
             digitalVoiceNotificationTimer = new Timer(
                 _ => NotifyDigitalVoiceSettingsChanged(),
                 null,
-                Timeout.Infinite,
-                Timeout.Infinite);
+                System.Threading.Timeout.Infinite,
+                System.Threading.Timeout.Infinite);
         }
 
         /// <summary>
@@ -193,7 +193,7 @@ namespace Brarovo.Front.Api.Arrivals.Services
             {
                 // Each call resets the due time with no period, so calls at 0 s, 1 s and 1.5 s
                 // produce a single notification at about 3.5 s.
-                digitalVoiceNotificationTimer.Change(DigitalVoiceNotificationDebounce, Timeout.InfiniteTimeSpan);
+                digitalVoiceNotificationTimer.Change(DigitalVoiceNotificationDebounce, System.Threading.Timeout.InfiniteTimeSpan);
             }
             catch (ObjectDisposedException)
             {

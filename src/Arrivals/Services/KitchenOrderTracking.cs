@@ -5,7 +5,6 @@ using System.IO;
 using Brarovo.Front.Api;
 using Brarovo.Front.Api.Data.Kitchen;
 using Brarovo.Front.Api.Data.Common;
-using Brarovo.Front.Api.Data.View;
 using Brarovo.Front.Api.Arrivals.Settings;
 using Newtonsoft.Json;
 using Brarovo.Front.Api.Arrivals.Models;

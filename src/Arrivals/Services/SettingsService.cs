@@ -553,7 +553,7 @@ namespace Brarovo.Front.Api.Arrivals.Services
 
 			lock (orderBoardLicenseNotificationSync)
 			{
-				orderBoardLicenseNotificationTimer?.Change(Timeout.Infinite, Timeout.Infinite);
+				orderBoardLicenseNotificationTimer?.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
 
 				if (!orderBoardLicenseNotificationShown)
 				{
@@ -583,7 +583,7 @@ namespace Brarovo.Front.Api.Arrivals.Services
 
 			lock (orderBoardLicenseNotificationSync)
 			{
-				orderBoardLicenseNotificationTimer?.Change(Timeout.Infinite, Timeout.Infinite);
+				orderBoardLicenseNotificationTimer?.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
 
 				if (!orderBoardLicenseNotificationShown)
 					return;

@@ -123,6 +123,11 @@ namespace Brarovo.Front.Api.Arrivals.Settings
         public bool LogDebug { get; set; }
 
         /// <summary>
+        /// Также показывать заказы кухни вне группы терминала.
+        /// </summary>
+        public bool ShowKitchenOrderFromAllGroup { get; set; }
+
+        /// <summary>
         /// Тестовые данные внешнего источника заказов.
         /// </summary>
         public TestExternalData TestExternalData { get; set; }

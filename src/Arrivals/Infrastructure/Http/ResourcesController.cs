@@ -133,9 +133,9 @@ namespace Brarovo.Front.Api.Arrivals.Infrastructure.Http
             {
                 ResourceDataStorage.AddData(resourceId);
             }
-            // Settings are resent with isResend set on every reported error, whether or not the id
+            // Settings are resent with force set on every reported error, whether or not the id
             // was new.
-            await settingsService.UpdateSettingsInternal(isResend: true);
+            await settingsService.UpdateSettingsInternal(force: true);
 
             return StatusCode(200);
         }

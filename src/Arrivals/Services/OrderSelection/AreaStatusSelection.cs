@@ -8,6 +8,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Brarovo.Front.Api.Arrivals.Models;
 
 namespace Brarovo.Front.Api.Arrivals.Services.OrderSelection
 {

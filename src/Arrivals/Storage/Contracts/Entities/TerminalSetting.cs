@@ -1,5 +1,4 @@
 using System;
-using Brarovo.Front.Api.Attributes.JetBrains;
 
 namespace Brarovo.Front.Api.Arrivals.Storage.Contracts.Entities
 {

@@ -10,13 +10,13 @@ using Brarovo.Front.Api.Arrivals.Services;
 using Brarovo.Front.Api.Data.Common;
 using Brarovo.Front.Api.Data.Kitchen;
 using Brarovo.Front.Api.Data.Orders;
-using Brarovo.Front.Api.DigitalSignage.Hubs;
-using Brarovo.Front.Api.DigitalSignage.Hubs.Interfaces;
-using Brarovo.Front.Api.DigitalSignage.Models;
-using Brarovo.Front.Api.DigitalSignage.Settings;
+using Brarovo.Front.Api.Arrivals.Hubs;
+using Brarovo.Front.Api.Arrivals.Hubs.Interfaces;
+using Brarovo.Front.Api.Arrivals.Models;
+using Brarovo.Front.Api.Arrivals.Settings;
 using Brarovo.Front.Api.UI;
 
-namespace Brarovo.Front.Api.DigitalSignage.Services
+namespace Brarovo.Front.Api.Arrivals.Services
 {
     /// <summary>
     /// Keeps the customer arrivals screen in sync with front orders and kitchen orders. Every
@@ -27,7 +27,7 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
     {
         readonly ArrivalsScreen customerScreen;
         readonly IHubContext<ArrivalsScreenHub, IArrivalsScreenHubClient> customerScreenHubContext;
-        readonly CustomerScreenOrderFactory orderFactory;
+        readonly ArrivalsOrderFactory orderFactory;
 
         private readonly CompositeDisposable disposableObjects;
         /// <summary>
@@ -45,7 +45,7 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
 
         public NotifiersService(ArrivalsScreen customerScreen,
             IHubContext<ArrivalsScreenHub, IArrivalsScreenHubClient> customerScreenHubContext,
-            CustomerScreenOrderFactory orderFactory,
+            ArrivalsOrderFactory orderFactory,
             AppSettings appSettings)
         {
             this.customerScreen = customerScreen ?? throw new ArgumentNullException(nameof(customerScreen));
@@ -236,7 +236,7 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
                 // MakeOrder can return null for an order that is not shown; those orders are
                 // dropped.
                 var resultOrders = orders
-                    .Select(order => orderFactory.MakeOrder(order, appSettings.WorkWithoutKitchen, kitchenOrders, appSettings.LogDebug, appSettings.ExternalDataToShow))
+                    .Select(order => orderFactory.MakeOrder(order, appSettings.WorkWithoutKitchen, kitchenOrders, appSettings.LogDebug, appSettings.TestExternalData, appSettings.PickupCells))
                     .Where(o => o != null)
                     .ToList();
 
@@ -361,7 +361,7 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
                         customerScreen.Orders = debugScreen.Orders;
                     }
 
-                    customerScreenHubContext.Clients.All.ArrivalsScreenUpdated(customerScreen);
+                    customerScreenHubContext.Clients.All.ArrivalsScreenUpdated(new ScreenUpdateNotification { ScreenRotation = customerScreen.ScreenRotation });
                     // Logs the full JSON only with LogPerformance set or when the length changed
                     // by more than 40 characters. Otherwise only the first 20 characters are
                     // logged.
@@ -386,20 +386,6 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
         {
             disposableObjects.Dispose();
             lastItems.Clear();
-        }
-    }
-
-    /// <summary>
-    /// Runs the action once after delay milliseconds by default, or every delay milliseconds with
-    /// autoReset. It is not started here, and Elapsed fires on a thread-pool thread.
-    /// </summary>
-    class Timeout : System.Timers.Timer
-    {
-        public Timeout(Action action, double delay, bool autoReset = false)
-        {
-            AutoReset = autoReset;
-            Interval = delay;
-            Elapsed += (sender, args) => action.Invoke();
         }
     }
 }

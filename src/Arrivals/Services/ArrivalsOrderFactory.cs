@@ -3,19 +3,18 @@ using Brarovo.Front.Api.Data.Brd;
 using Brarovo.Front.Api.Data.Common;
 using Brarovo.Front.Api.Data.Kitchen;
 using Brarovo.Front.Api.Data.Orders;
-using Brarovo.Front.Api.DigitalSignage.Models;
-using Brarovo.Front.Api.DigitalSignage.Settings;
-using Brarovo.Front.Api.Extensions;
+using Brarovo.Front.Api.Arrivals.Models;
+using Brarovo.Front.Api.Arrivals.Settings;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using static Brarovo.Front.Api.PluginContext;
 
-namespace Brarovo.Front.Api.DigitalSignage.Services
+namespace Brarovo.Front.Api.Arrivals.Services
 {
-    public class CustomerScreenOrderFactory
+    public class ArrivalsOrderFactory
     {
-        public CustomerScreenOrderFactory()
+        public ArrivalsOrderFactory()
         {
         }
 
@@ -29,7 +28,7 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
         /// <returns>
         /// Информация для отображения
         /// </returns>
-        internal Models.Order MakeOrder(IOrder order, bool workWithoutKitchen, List<IKitchenOrder> kitchenOrders, bool logDebug, ExternalDataToShow externalDataToShow)
+        internal Models.Order MakeOrder(IOrder order, bool workWithoutKitchen, List<IKitchenOrder> kitchenOrders, bool logDebug, TestExternalData testExternalData, PickupCellsSettings externalDataToShow)
         {
             // Only the first kitchen order whose base order matches is used. Without a match, Id
             // becomes Guid.Empty and the kitchen-based fields stay null.
@@ -134,15 +133,15 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
 
             if (externalDataToShow.IsActive)
             {
-                var externalData = PluginContext.Operations.TryGetOrderExternalDataByKey(order, externalDataToShow.Key);
+                var externalData = PluginContext.Operations.TryGetOrderExternalDataByKey(order, externalDataToShow.ExternalDataKey);
                 // Locker cell data is generated only in debug mode, only when no data exists yet,
                 // and only once the label reads "Приготовлено". Both values come from the first
                 // table: num is the table number, and cabinet_num is table number and order status
                 // code joined by a dash. Example: table 5 with status code 2 gives "5-2". An order
                 // without tables throws here.
-                if (externalData == null && externalDataToShow.IsDebug == true && result.OrderStatus == "Приготовлено")
+                if (externalData == null && testExternalData?.IsActive == true && result.OrderStatus == "Приготовлено")
                 {
-                    PluginContext.Log.Info($"Trying to get external data for order {order.Number} with key {externalDataToShow.Key}");
+                    PluginContext.Log.Info($"Trying to get external data for order {order.Number} with key {externalDataToShow.ExternalDataKey}");
                     var cellsRoot = new CellsRoot();
                     var cellsRootCells = new List<cells>();
                     var cellsRootCellsRoot = new cells();
@@ -152,12 +151,12 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
                     cellsRoot.cells = cellsRootCells;
 
                     var data = new ExternalDataItem(JsonConvert.SerializeObject(cellsRoot), true);
-                    PluginContext.Operations.AddOrderExternalData(externalDataToShow.Key, data, order, PluginContext.Operations.GetDefaultCredentials());
+                    PluginContext.Operations.AddOrderExternalData(externalDataToShow.ExternalDataKey, data, order, PluginContext.Operations.GetDefaultCredentials());
 
                     // The order is re-read after writing so that the lookup below sees the newly
                     // added external data.
                     order = PluginContext.Operations.TryGetOrderById(order.Id);
-                    externalData = PluginContext.Operations.TryGetOrderExternalDataByKey(order, externalDataToShow.Key);
+                    externalData = PluginContext.Operations.TryGetOrderExternalDataByKey(order, externalDataToShow.ExternalDataKey);
                 }
 
                 if (!string.IsNullOrWhiteSpace(externalData))
@@ -504,6 +503,35 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
         /// <returns>
         /// Информация для отображения
         /// </returns>
+        /// <summary>
+        /// Ключ заказа кухни в кэше заказов: его идентификатор.
+        /// </summary>
+        internal static Guid GetOrderKey(IKitchenOrder kitchenOrder) => kitchenOrder.Id;
+
+        /// <summary>
+        /// Статус заказа по блюдам заказа кухни, как его даёт MakeOrder.
+        /// </summary>
+        internal string GetKitchenStatusFromItems(IKitchenOrder kitchenOrder, IOrder baseOrder) => GetKitchenStatus(baseOrder, kitchenOrder);
+
+        /// <summary>
+        /// Метка готовности заказа кухни (KitchenStatusMapper.MapReadinessStatus) в том же порядке, что и
+        /// GetKitchenStatus: готовящееся блюдо раньше ожидающего, ожидающее раньше готового.
+        /// </summary>
+        internal static string GetKitchenStatusDisplayFromItems(IKitchenOrder kitchenOrder, bool packedStatusOnCookingEnabled, IOrder baseOrder)
+        {
+            if (baseOrder?.Status == OrderStatus.Deleted)
+            {
+                return "Cancelled";
+            }
+
+            var labels = (kitchenOrder?.Items ?? new IKitchenOrderCookingItem[0])
+                .Where(x => x != null && !x.Deleted)
+                .Select(x => KitchenStatusMapper.MapReadinessStatus(x.ProcessingStatus, packedStatusOnCookingEnabled, x.ProcessingCompleteTime != null))
+                .ToList();
+            return new[] { KitchenStatusMapper.ReadinessCooking, KitchenStatusMapper.ReadinessWaiting, KitchenStatusMapper.ReadinessReady, KitchenStatusMapper.ReadinessIssuing, KitchenStatusMapper.ReadinessServed }
+                .FirstOrDefault(labels.Contains);
+        }
+
         internal Models.Order MakeOrder(IKitchenOrder kitchenOrder, bool logDebug)
         {
             if (kitchenOrder == null)

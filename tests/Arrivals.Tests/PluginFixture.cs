@@ -1,0 +1,63 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using Brarovo.Front.Api.Arrivals;
+using Brarovo.Front.Api.StandIn;
+using Xunit;
+
+namespace Arrivals.Tests
+{
+    /// <summary>
+    /// One plug-in per test run, started as the host starts it: the plug-in keeps process-wide
+    /// state (settings, screen, one-time start-up), so every test that needs it shares this one.
+    /// </summary>
+    public sealed class PluginFixture : IDisposable
+    {
+        public PluginFixture()
+        {
+            Root = Path.Combine(Path.GetTempPath(), "arrivals-tests-" + Guid.NewGuid().ToString("N"));
+            Log = new StringWriter();
+            Host = new FrontHost(Path.Combine(Root, "configs"), Path.Combine(Root, "data"), TextWriter.Synchronized(Log));
+            Host.Install();
+            Port = FreePort();
+            LegacyPort = FreePort();
+            File.WriteAllText(Path.Combine(Root, "configs", "app.config"),
+                "<?xml version=\"1.0\" encoding=\"utf-8\"?><configuration><appSettings>" +
+                $"<add key=\"ServiceAddress\" value=\"http://localhost:{Port}\" />" +
+                $"<add key=\"LegacyServiceAddress\" value=\"http://localhost:{LegacyPort}\" />" +
+                "</appSettings></configuration>");
+            Plugin = new ArrivalsPlugin();
+            Http = new HttpClient { BaseAddress = new Uri($"http://localhost:{Port}/") };
+        }
+
+        public string Root { get; }
+        public StringWriter Log { get; }
+        public FrontHost Host { get; }
+        public int Port { get; }
+        public int LegacyPort { get; }
+        public ArrivalsPlugin Plugin { get; }
+        public HttpClient Http { get; }
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        public void Dispose()
+        {
+            Http.Dispose();
+            Plugin.Dispose();
+        }
+    }
+
+    [CollectionDefinition("plugin")]
+    public sealed class PluginCollection : ICollectionFixture<PluginFixture>
+    {
+    }
+}

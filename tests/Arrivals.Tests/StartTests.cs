@@ -1,0 +1,31 @@
+using System.Net;
+using System.Net.Http;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace Arrivals.Tests
+{
+    [Collection("plugin")]
+    public sealed class StartTests
+    {
+        private readonly PluginFixture fixture;
+
+        public StartTests(PluginFixture fixture) => this.fixture = fixture;
+
+        [Fact]
+        public async Task BothHostsStartAndTheApiRoutesAnswer()
+        {
+            Assert.Equal(2, Occurrences(fixture.Log.ToString(), "Web.api host successfully started."));
+
+            var orders = await fixture.Http.GetAsync("api/orders/getorders");
+            Assert.Equal(HttpStatusCode.OK, orders.StatusCode);
+            Assert.Contains("\"orders\"", (await orders.Content.ReadAsStringAsync()).ToLowerInvariant());
+
+            using var legacy = new HttpClient();
+            var legacyOrders = await legacy.GetAsync($"http://localhost:{fixture.LegacyPort}/api/orders/getorders");
+            Assert.Equal(HttpStatusCode.OK, legacyOrders.StatusCode);
+        }
+
+        private static int Occurrences(string text, string part) => (text.Length - text.Replace(part, "").Length) / part.Length;
+    }
+}
