@@ -4,6 +4,7 @@
 //   order <number> <New|Bill|Closed|Deleted> [Common|DeliveryByCourier|DeliveryPickUp] [item status...]
 //       item status: Idle, Processing1..Processing4, Processed, Served (one per kitchen item)
 //   remove <number>
+//   call <service> <method> <json>   (calls a registered external operation, prints its answer)
 using System;
 using System.IO;
 using System.Linq;
@@ -43,6 +44,9 @@ using (var plugin = new ArrivalsPlugin())
                         break;
                     case "remove":
                         host.RemoveOrder(int.Parse(words[1]));
+                        break;
+                    case "call":
+                        Console.WriteLine(host.CallExternalOperation<string, string>(FrontHost.PluginModuleId, words[1], words[2], string.Join(" ", words.Skip(3))));
                         break;
                     case "quit":
                         stopped.Set();
