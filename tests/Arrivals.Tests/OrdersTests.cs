@@ -1,3 +1,5 @@
+using System.Net.Http;
+using System.Text;
 using System.Threading.Tasks;
 using Brarovo.Front.Api.Data.Kitchen;
 using Brarovo.Front.Api.Data.Orders;
@@ -24,6 +26,21 @@ namespace Arrivals.Tests
 
             fixture.Host.PutOrder(501, OrderStatus.Deleted, "Common", KitchenOrderItemProcessingStatus.Processed);
             await WaitForOrder(501, null, o => o == null);
+        }
+
+        [Fact]
+        public async Task AnOrderThatTheDisplaysTypeFilterHidesIsLeftOutOfThatDisplay()
+        {
+            var settings = "{\"displayId\":\"only-delivery\",\"orderTypes\":{\"mode\":\"Show\",\"values\":[\"deliverybycourier\"]}," +
+                "\"areas\":[{\"uuid\":\"a1\",\"statusType\":\"Kitchen\",\"statuses\":[\"Processing1\"]}]}";
+            var posted = await fixture.Http.PostAsync("api/screenSettings/updateScreenSettings", new StringContent(settings, Encoding.UTF8, "application/json"));
+            posted.EnsureSuccessStatusCode();
+
+            fixture.Host.PutOrder(502, OrderStatus.New, "Common", KitchenOrderItemProcessingStatus.Processing1);
+            fixture.Host.PutOrder(503, OrderStatus.New, "DeliveryByCourier", KitchenOrderItemProcessingStatus.Processing1);
+            await WaitForOrder(503, "only-delivery", o => o != null);
+            await WaitForOrder(502, null, o => o != null);
+            Assert.Null(await FindOrder(502, "only-delivery"));
         }
 
         private async Task<JToken> WaitForOrder(int number, string displayId, System.Func<JToken, bool> until)
