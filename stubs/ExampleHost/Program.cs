@@ -5,6 +5,8 @@
 //       item status: Idle, Processing1..Processing4, Processed, Served (one per kitchen item)
 //   remove <number>
 //   call <service> <method> <json>   (calls a registered external operation, prints its answer)
+//   settings <json>   (the cloud stand-in's terminal settings: {"revision":1,"data":{...},"files":[uri...]})
+// The cloud stand-in (CloudServer) listens at CLOUD_API_ADDRESS, by default http://localhost:9118/.
 using System;
 using System.IO;
 using System.Linq;
@@ -13,11 +15,14 @@ using Brarovo.Front.Api.Arrivals;
 using Brarovo.Front.Api.Data.Kitchen;
 using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.StandIn;
+using Newtonsoft.Json.Linq;
 
 var configs = Path.GetFullPath(args.Length > 0 ? args[0] : "host/configs");
 var data = Path.GetFullPath(args.Length > 1 ? args[1] : "host/data");
 var host = new FrontHost(configs, data);
 host.Install();
+using var cloud = new CloudServer(Environment.GetEnvironmentVariable("CLOUD_API_ADDRESS") ?? "http://localhost:9118/");
+Environment.SetEnvironmentVariable("CLOUD_API_ADDRESS", cloud.Address);
 
 var stopped = new ManualResetEventSlim();
 Console.CancelKeyPress += (_, e) => { e.Cancel = true; stopped.Set(); };
@@ -47,6 +52,9 @@ using (var plugin = new ArrivalsPlugin())
                         break;
                     case "call":
                         Console.WriteLine(host.CallExternalOperation<string, string>(FrontHost.PluginModuleId, words[1], words[2], string.Join(" ", words.Skip(3))));
+                        break;
+                    case "settings":
+                        cloud.PutTerminalSettings(host.Terminal.Id, JObject.Parse(string.Join(" ", words.Skip(1))));
                         break;
                     case "quit":
                         stopped.Set();

@@ -1,8 +1,11 @@
+using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Arrivals.Tests
@@ -52,6 +55,20 @@ namespace Arrivals.Tests
             var posted = await fixture.Http.PostAsync("api/screenshot/save",
                 new StringContent("{\"screenshotId\":\"s1\"}", Encoding.UTF8, "application/json"));
             Assert.Equal(HttpStatusCode.BadRequest, posted.StatusCode);
+        }
+
+        [Fact]
+        public async Task APostedScreenshotIsStoredOnTheImageHostAndItsLinkSentToTheCloud()
+        {
+            var image = new byte[] { 137, 80, 78, 71, 4, 5, 6 };
+            var posted = await fixture.Http.PostAsync("api/screenshot/save", new StringContent(
+                $"{{\"screenshotId\":\"s2\",\"screenshot\":\"data:image/png;base64,{Convert.ToBase64String(image)}\",\"resolution\":\"1920x1080\",\"displayCode\":\"d1\"}}",
+                Encoding.UTF8, "application/json"));
+            Assert.Equal(HttpStatusCode.OK, posted.StatusCode);
+
+            var sent = JObject.Parse(fixture.Cloud.Posted.Single(p => p.Route == "api/internal/arrivals/terminal/screenshot").Body);
+            Assert.Equal("d1", (string)sent["displayCode"]);
+            Assert.Equal(image, await fixture.Http.GetByteArrayAsync((string)sent["screenshotUrl"]));
         }
 
         [Fact]

@@ -23,10 +23,15 @@ namespace Arrivals.Tests
             Host.Install();
             Port = FreePort();
             LegacyPort = FreePort();
+            Cloud = new CloudServer($"http://localhost:{FreePort()}");
+            Environment.SetEnvironmentVariable("CLOUD_API_ADDRESS", Cloud.Address);
             File.WriteAllText(Path.Combine(Root, "configs", "app.config"),
                 "<?xml version=\"1.0\" encoding=\"utf-8\"?><configuration><appSettings>" +
                 $"<add key=\"ServiceAddress\" value=\"http://localhost:{Port}\" />" +
                 $"<add key=\"LegacyServiceAddress\" value=\"http://localhost:{LegacyPort}\" />" +
+                $"<add key=\"ImagesServiceAddress\" value=\"{Cloud.Address}\" />" +
+                "<add key=\"DefaultCallTimeout\" value=\"00:00:01\" />" +
+                "<add key=\"UpdateFrequencyInSeconds\" value=\"00:00:01\" />" +
                 "</appSettings></configuration>");
             Plugin = new ArrivalsPlugin();
             Http = new HttpClient { BaseAddress = new Uri($"http://localhost:{Port}/") };
@@ -37,6 +42,7 @@ namespace Arrivals.Tests
         public FrontHost Host { get; }
         public int Port { get; }
         public int LegacyPort { get; }
+        public CloudServer Cloud { get; }
         public ArrivalsPlugin Plugin { get; }
         public HttpClient Http { get; }
 
@@ -53,6 +59,7 @@ namespace Arrivals.Tests
         {
             Http.Dispose();
             Plugin.Dispose();
+            Cloud.Dispose();
         }
     }
 

@@ -1,6 +1,9 @@
 using System;
 using System.IO;
+using System.Net.Http;
+using System.Threading.Tasks;
 using Brarovo.Front.Api.Arrivals.Settings;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Arrivals.Tests
@@ -41,6 +44,27 @@ namespace Arrivals.Tests
             Assert.Equal("http://*:9114", settings.ServiceAddress);
             Assert.Equal("<configuration><appSettings>", File.ReadAllText(file + ".bak"));
             Assert.Contains("ServiceAddress", File.ReadAllText(file));
+        }
+
+        [Fact]
+        public async Task TerminalSettingsFromTheCloudAreSavedToDataJsonWithTheirResources()
+        {
+            var image = new byte[] { 137, 80, 78, 71, 7, 7, 7 };
+            (await fixture.Http.PutAsync(fixture.Cloud.Address + "upload/theme/background.png", new ByteArrayContent(image))).EnsureSuccessStatusCode();
+            fixture.Cloud.PutTerminalSettings(fixture.Host.Terminal.Id, JObject.Parse(
+                $"{{\"revision\":7,\"data\":{{\"theme\":\"night\"}},\"files\":[\"{fixture.Cloud.Address}files/theme/background.png\"]}}"));
+
+            var dataJson = Path.Combine(fixture.Root, "data", "data.json");
+            JObject saved = null;
+            for (var i = 0; i < 100 && (long?)saved?["Revision"] != 7; i++)
+            {
+                await Task.Delay(100);
+                saved = JObject.Parse(File.ReadAllText(dataJson) is var text && text.Length > 0 ? text : "{}");
+            }
+
+            Assert.Equal("night", (string)saved["Data"]["theme"]);
+            var resource = await fixture.Http.GetAsync("api/resources/getResourceById?resourceId=/files/theme/background.png");
+            Assert.Equal(image, await resource.Content.ReadAsByteArrayAsync());
         }
     }
 }

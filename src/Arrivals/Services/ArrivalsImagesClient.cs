@@ -1,13 +1,15 @@
 /*
- * Uploads PNG bytes to a fixed image host with an HTTP PUT and returns the public link. The link
- * is built locally from the same relative path, with "files" in place of "upload". Each upload
- * gets a new GUID file name, optionally inside a folder named after the screenshot id.
+ * Uploads PNG bytes to a fixed image host, or to AppSettings.ImagesServiceAddress when that is
+ * set, with an HTTP PUT and returns the public link. The link is built locally from the same
+ * relative path, with "files" in place of "upload". Each upload gets a new GUID file name,
+ * optionally inside a folder named after the screenshot id.
  */
 using System;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using Brarovo.Front.Api.Arrivals.Log;
+using Brarovo.Front.Api.Arrivals.Settings;
 
 namespace Brarovo.Front.Api.Arrivals.Services
 {
@@ -17,9 +19,11 @@ namespace Brarovo.Front.Api.Arrivals.Services
 
         private readonly IHttpClientFactory httpClientFactory;
         private readonly PluginLogger log;
+        private readonly string imagesBaseUrl;
 
-        public ArrivalsImagesClient(IHttpClientFactory httpClientFactory, PluginLogger log)
+        public ArrivalsImagesClient(IHttpClientFactory httpClientFactory, PluginLogger log, AppSettings appSettings)
         {
+            imagesBaseUrl = string.IsNullOrEmpty(appSettings?.ImagesServiceAddress) ? CsImagesBaseUrl : appSettings.ImagesServiceAddress.TrimEnd('/');
             this.httpClientFactory = httpClientFactory ?? throw new ArgumentNullException(nameof(httpClientFactory));
             this.log = log ?? throw new ArgumentNullException(nameof(log));
         }
@@ -38,7 +42,7 @@ namespace Brarovo.Front.Api.Arrivals.Services
             var imagePath = !string.IsNullOrEmpty(screenshotId)
                 ? $"plugin/{screenshotId}/{fileNameOnServer}.png"
                 : $"plugin/{fileNameOnServer}.png";
-            var putUri = $"{CsImagesBaseUrl}/upload/{imagePath}";
+            var putUri = $"{imagesBaseUrl}/upload/{imagePath}";
             log.Info($"ArrivalsImagesClient: uploading to {putUri}");
 
             var content = new ByteArrayContent(imageBytes);
@@ -53,7 +57,7 @@ namespace Brarovo.Front.Api.Arrivals.Services
             }
 
             // The link is built from the request path, not read from the response.
-            return $"{CsImagesBaseUrl}/files/{imagePath}";
+            return $"{imagesBaseUrl}/files/{imagePath}";
         }
     }
 }

@@ -33,6 +33,8 @@ namespace Brarovo.Front.Api.Arrivals.Settings
             // plain text that the provider writes unchanged.
             this.ServiceAddress = $"http://*:9114";
             this.LegacyServiceAddress = $"http://*:9116";
+            // Empty means the image host that ArrivalsImagesClient names.
+            this.ImagesServiceAddress = "";
             this.ShowCustomerScreenWindow = false;
             this.AllowSingleDisplayForCustomerScreen = false;
             // Thirty seconds, which the provider writes in constant format as "00:00:30".
@@ -68,6 +70,11 @@ namespace Brarovo.Front.Api.Arrivals.Settings
         public string ServiceAddress { get; set; }
         
         public string LegacyServiceAddress { get; set; }
+
+        /// <summary>
+        /// Адрес сервиса изображений для скриншотов.
+        /// </summary>
+        public string ImagesServiceAddress { get; set; }
 
         public bool ShowCustomerScreenWindow { get; set; }
         

@@ -739,6 +739,7 @@ namespace Brarovo.Front.Api.Arrivals.Settings
         {
             Text(nameof(AppSettings.ServiceAddress), s => s.ServiceAddress, (s, v) => s.ServiceAddress = v),
             Text(nameof(AppSettings.LegacyServiceAddress), s => s.LegacyServiceAddress, (s, v) => s.LegacyServiceAddress = v),
+            Text(nameof(AppSettings.ImagesServiceAddress), s => s.ImagesServiceAddress, (s, v) => s.ImagesServiceAddress = v),
             Bool(nameof(AppSettings.ShowCustomerScreenWindow), s => s.ShowCustomerScreenWindow, (s, v) => s.ShowCustomerScreenWindow = v),
             Bool(nameof(AppSettings.AllowSingleDisplayForCustomerScreen), s => s.AllowSingleDisplayForCustomerScreen, (s, v) => s.AllowSingleDisplayForCustomerScreen = v),
             NullableInt(nameof(AppSettings.DisplayNumber), s => s.DisplayNumber, (s, v) => s.DisplayNumber = v),
