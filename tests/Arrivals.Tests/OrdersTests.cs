@@ -1,8 +1,10 @@
 using System.Net.Http;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Brarovo.Front.Api.Data.Kitchen;
 using Brarovo.Front.Api.Data.Orders;
+using Microsoft.AspNetCore.SignalR.Client;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -26,6 +28,25 @@ namespace Arrivals.Tests
 
             fixture.Host.PutOrder(501, OrderStatus.Deleted, "Common", KitchenOrderItemProcessingStatus.Processed);
             await WaitForOrder(501, null, o => o == null);
+        }
+
+        [Fact]
+        public async Task AConnectedScreenIsToldThroughTheHubWhenAnOrderChanges()
+        {
+            var connection = new HubConnectionBuilder().WithUrl($"http://localhost:{fixture.Port}/api/hubs/arrivalsScreen").Build();
+            var updates = new SemaphoreSlim(0);
+            connection.On<JObject>("ArrivalsScreenUpdated", _ => updates.Release());
+            await connection.StartAsync();
+            try
+            {
+                Assert.True(await updates.WaitAsync(5000), "no update on connect");
+                fixture.Host.PutOrder(504, OrderStatus.New, "Common", KitchenOrderItemProcessingStatus.Processing1);
+                Assert.True(await updates.WaitAsync(5000), "no update for the new order");
+            }
+            finally
+            {
+                await connection.DisposeAsync();
+            }
         }
 
         [Fact]
