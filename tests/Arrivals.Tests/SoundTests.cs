@@ -1,8 +1,9 @@
+using System;
 using System.IO;
 using System.Net;
-using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Brarovo.Front.Api.StandIn;
+using Microsoft.AspNetCore.SignalR.Client;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -26,15 +27,27 @@ namespace Arrivals.Tests
             var file = Path.Combine(fixture.Root, "data", "ready.mp3");
             var bytes = new byte[] { 73, 68, 51, 4, 0, 9, 8, 7 };
             File.WriteAllBytes(file, bytes);
+            var connection = new HubConnectionBuilder().WithUrl($"http://localhost:{fixture.Port}/api/hubs/arrivalsScreen").Build();
+            var played = new TaskCompletionSource<(string DisplayCode, string Url, string OrderId)>();
+            connection.On<string, string, string, string, string>("PlaySound",
+                (audioId, displayCode, url, orderId, kitchenOrderId) => played.TrySetResult((displayCode, url, orderId)));
+            await connection.StartAsync();
+            try
+            {
+                var answer = Call("PlaySound", JsonConvert.SerializeObject(new { SoundFilePath = file, Code = "d1", OrderId = "o1" }));
+                Assert.True((bool)answer["accepted"]);
 
-            var answer = Call("PlaySound", JsonConvert.SerializeObject(new { SoundFilePath = file, Code = "d1", OrderId = "o1" }));
-            Assert.True((bool)answer["accepted"]);
-
-            var audioId = Regex.Match(fixture.Log.ToString(), @"registered audioId=([^,]+), url=[^,]+, file=" + Regex.Escape(file)).Groups[1].Value;
-            var served = await fixture.Http.GetAsync("api/sound/" + audioId);
-            Assert.Equal(HttpStatusCode.OK, served.StatusCode);
-            Assert.Equal(bytes, await served.Content.ReadAsByteArrayAsync());
-            Assert.Equal(HttpStatusCode.NotFound, (await fixture.Http.GetAsync("api/sound/unknown")).StatusCode);
+                var sent = await played.Task.WaitAsync(TimeSpan.FromSeconds(5));
+                Assert.Equal(("d1", "o1"), (sent.DisplayCode, sent.OrderId));
+                var served = await fixture.Http.GetAsync(sent.Url.TrimStart('/'));
+                Assert.Equal(HttpStatusCode.OK, served.StatusCode);
+                Assert.Equal(bytes, await served.Content.ReadAsByteArrayAsync());
+                Assert.Equal(HttpStatusCode.NotFound, (await fixture.Http.GetAsync("api/sound/unknown")).StatusCode);
+            }
+            finally
+            {
+                await connection.DisposeAsync();
+            }
         }
 
         [Fact]
