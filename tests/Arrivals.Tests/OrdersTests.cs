@@ -33,7 +33,7 @@ namespace Arrivals.Tests
         [Fact]
         public async Task AConnectedScreenIsToldThroughTheHubWhenAnOrderChanges()
         {
-            var connection = new HubConnectionBuilder().WithUrl($"http://localhost:{fixture.Port}/api/hubs/arrivalsScreen").Build();
+            var connection = fixture.ScreenConnection();
             var updates = new SemaphoreSlim(0);
             connection.On<JObject>("ArrivalsScreenUpdated", _ => updates.Release());
             await connection.StartAsync();

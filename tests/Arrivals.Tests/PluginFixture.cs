@@ -5,6 +5,7 @@ using System.Net.Http;
 using System.Net.Sockets;
 using Brarovo.Front.Api.Arrivals;
 using Brarovo.Front.Api.StandIn;
+using Microsoft.AspNetCore.SignalR.Client;
 using Xunit;
 
 namespace Arrivals.Tests
@@ -45,6 +46,10 @@ namespace Arrivals.Tests
         public CloudServer Cloud { get; }
         public ArrivalsPlugin Plugin { get; }
         public HttpClient Http { get; }
+
+        /// <summary>A connection to the screen hub, not started yet, so handlers can be added first.</summary>
+        public HubConnection ScreenConnection() =>
+            new HubConnectionBuilder().WithUrl($"http://localhost:{Port}/api/hubs/arrivalsScreen").Build();
 
         private static int FreePort()
         {

@@ -59,7 +59,8 @@ namespace Arrivals.Tests
             for (var i = 0; i < 100 && (long?)saved?["Revision"] != 7; i++)
             {
                 await Task.Delay(100);
-                saved = JObject.Parse(File.ReadAllText(dataJson) is var text && text.Length > 0 ? text : "{}");
+                var text = File.ReadAllText(dataJson);
+                saved = text.Length > 0 ? JObject.Parse(text) : null;
             }
 
             Assert.Equal("night", (string)saved["Data"]["theme"]);

@@ -27,7 +27,7 @@ namespace Arrivals.Tests
             var file = Path.Combine(fixture.Root, "data", "ready.mp3");
             var bytes = new byte[] { 73, 68, 51, 4, 0, 9, 8, 7 };
             File.WriteAllBytes(file, bytes);
-            var connection = new HubConnectionBuilder().WithUrl($"http://localhost:{fixture.Port}/api/hubs/arrivalsScreen").Build();
+            var connection = fixture.ScreenConnection();
             var played = new TaskCompletionSource<(string DisplayCode, string Url, string OrderId)>();
             connection.On<string, string, string, string, string>("PlaySound",
                 (audioId, displayCode, url, orderId, kitchenOrderId) => played.TrySetResult((displayCode, url, orderId)));

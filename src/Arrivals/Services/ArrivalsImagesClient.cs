@@ -23,7 +23,7 @@ namespace Brarovo.Front.Api.Arrivals.Services
 
         public ArrivalsImagesClient(IHttpClientFactory httpClientFactory, PluginLogger log, AppSettings appSettings)
         {
-            imagesBaseUrl = string.IsNullOrEmpty(appSettings?.ImagesServiceAddress) ? CsImagesBaseUrl : appSettings.ImagesServiceAddress.TrimEnd('/');
+            imagesBaseUrl = string.IsNullOrEmpty(appSettings.ImagesServiceAddress) ? CsImagesBaseUrl : appSettings.ImagesServiceAddress.TrimEnd('/');
             this.httpClientFactory = httpClientFactory ?? throw new ArgumentNullException(nameof(httpClientFactory));
             this.log = log ?? throw new ArgumentNullException(nameof(log));
         }
