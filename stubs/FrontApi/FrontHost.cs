@@ -1,6 +1,7 @@
 // Stand-in for the host program's side of PluginContext: folders, a console log, notifications and
 // an in-memory operation service holding the orders and kitchen orders that the example host (or a
-// test) feeds it. It answers no licence and adds no orders of its own.
+// test) feeds it, with the clients of those orders and a product catalogue. It answers no licence
+// and adds no orders of its own.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -27,6 +28,10 @@ namespace Brarovo.Front.Api.StandIn
         private readonly object sync = new object();
         private readonly List<StandInOrder> orders = new List<StandInOrder>();
         private readonly List<StandInKitchenOrder> kitchenOrders = new List<StandInKitchenOrder>();
+        private readonly Dictionary<Guid, StandInClient> clients = new Dictionary<Guid, StandInClient>();
+        private readonly ConcurrentDictionary<Guid, StandInProduct> products = new ConcurrentDictionary<Guid, StandInProduct>();
+        private readonly ConcurrentDictionary<Guid, StandInProductSize> sizes = new ConcurrentDictionary<Guid, StandInProductSize>();
+        private readonly ConcurrentDictionary<(Guid, Guid), decimal> sizePrices = new ConcurrentDictionary<(Guid, Guid), decimal>();
         private readonly ConcurrentDictionary<(string, string), Delegate> operations = new ConcurrentDictionary<(string, string), Delegate>();
         private readonly ConcurrentDictionary<string, Subject<string>> externalNotifications = new ConcurrentDictionary<string, Subject<string>>();
         private readonly Subject<EntityChangedEventArgs<IOrder>> orderChanged = new Subject<EntityChangedEventArgs<IOrder>>();
@@ -62,22 +67,57 @@ namespace Brarovo.Front.Api.StandIn
         // --- feeding orders ---
 
         /// <summary>Adds or replaces an order, with a kitchen order when items are given.</summary>
-        public StandInOrder PutOrder(int number, OrderStatus status, string serviceType = null, params KitchenOrderItemProcessingStatus[] items)
+        public StandInOrder PutOrder(int number, OrderStatus status, string serviceType = null, params KitchenOrderItemProcessingStatus[] items) =>
+            PutOrder(number, status, serviceType, new Dictionary<string, string>(), items);
+
+        /// <summary>
+        /// Adds or replaces an order; one first put with a delivery service type is a delivery order. Details, by
+        /// key (any case): table, source, externalNumber, delivery (a DeliveryStatus), client, phone,
+        /// courier, customer, customerPhones (comma-separated, a trailing * marks the main one); any
+        /// other key is the order's external data under that key. A detail not given keeps its value.
+        /// </summary>
+        public StandInOrder PutOrder(int number, OrderStatus status, string serviceType, IDictionary<string, string> details, params KitchenOrderItemProcessingStatus[] items)
         {
             StandInOrder order;
             StandInKitchenOrder kitchenOrder = null;
+            var type = ParseServiceType(serviceType);
             lock (sync)
             {
                 order = orders.FirstOrDefault(o => o.Number == number);
                 if (order == null)
                 {
-                    order = new StandInOrder { Id = Guid.NewGuid(), Number = number };
+                    order = type == OrderServiceTypes.Common ? new StandInOrder() : new StandInDeliveryOrder();
+                    order.Id = Guid.NewGuid();
+                    order.Number = number;
                     orders.Add(order);
                 }
                 order.Status = status;
-                order.OrderType = new StandInOrderType { OrderServiceType = ParseServiceType(serviceType) };
+                order.OrderType = new StandInOrderType { OrderServiceType = type };
                 if (status == OrderStatus.Bill && order.BillTime == null)
                     order.BillTime = DateTime.Now;
+                foreach (var (key, value) in details)
+                {
+                    switch (key.ToLowerInvariant())
+                    {
+                        case "table": order.Tables = new List<ITable> { new StandInTable { Id = Guid.NewGuid(), Number = int.Parse(value) } }; break;
+                        case "source": order.OriginName = value; break;
+                        case "externalnumber": order.ExternalNumber = value; break;
+                        case "customer":
+                            var client = new StandInClient { Id = Guid.NewGuid(), Name = value };
+                            clients[client.Id] = client;
+                            order.CustomerIds = new List<Guid> { client.Id };
+                            break;
+                        case "customerphones":
+                            var phones = value.Split(',').Select(p => new StandInPhone { Value = p.TrimEnd('*'), IsMain = p.EndsWith("*") }).ToList<IPhone>();
+                            order.CustomerIds.Where(clients.ContainsKey).ToList().ForEach(id => clients[id].Phones = phones);
+                            break;
+                        case "delivery" when order is StandInDeliveryOrder delivery: delivery.DeliveryStatus = Enum.Parse<DeliveryStatus>(value, true); break;
+                        case "client" when order is StandInDeliveryOrder delivery: delivery.ClientName = value; break;
+                        case "phone" when order is StandInDeliveryOrder delivery: delivery.Phone = value; break;
+                        case "courier" when order is StandInDeliveryOrder delivery: delivery.Courier = new StandInNamed { Id = Guid.NewGuid(), Name = value }; break;
+                        default: order.ExternalData[key] = new ExternalDataItem(value, true); break;
+                    }
+                }
                 if (items.Length > 0)
                 {
                     kitchenOrder = kitchenOrders.FirstOrDefault(k => k.BaseOrderId == order.Id);
@@ -86,7 +126,7 @@ namespace Brarovo.Front.Api.StandIn
                         kitchenOrder = new StandInKitchenOrder { Id = Guid.NewGuid(), BaseOrderId = order.Id, Number = number };
                         kitchenOrders.Add(kitchenOrder);
                     }
-                    kitchenOrder.Items = items.Select((s, i) => new StandInKitchenItem(i < kitchenOrder.Items.Count ? kitchenOrder.Items[i] : null, s)).ToList();
+                    SetItems(kitchenOrder, items);
                 }
             }
             orderChanged.OnNext(new EntityChangedEventArgs<IOrder>(EntityChangeType.Updated, order));
@@ -94,6 +134,30 @@ namespace Brarovo.Front.Api.StandIn
                 kitchenOrderChanged.OnNext(new EntityChangedEventArgs<IKitchenOrder>(EntityChangeType.Updated, kitchenOrder));
             return order;
         }
+
+        /// <summary>
+        /// Adds or replaces a kitchen order whose base order is not among this host's orders (an order
+        /// of another terminal group).
+        /// </summary>
+        public StandInKitchenOrder PutKitchenOrder(int number, params KitchenOrderItemProcessingStatus[] items)
+        {
+            StandInKitchenOrder kitchenOrder;
+            lock (sync)
+            {
+                kitchenOrder = kitchenOrders.FirstOrDefault(k => k.Number == number && orders.All(o => o.Id != k.BaseOrderId));
+                if (kitchenOrder == null)
+                {
+                    kitchenOrder = new StandInKitchenOrder { Id = Guid.NewGuid(), BaseOrderId = Guid.NewGuid(), Number = number };
+                    kitchenOrders.Add(kitchenOrder);
+                }
+                SetItems(kitchenOrder, items);
+            }
+            kitchenOrderChanged.OnNext(new EntityChangedEventArgs<IKitchenOrder>(EntityChangeType.Updated, kitchenOrder));
+            return kitchenOrder;
+        }
+
+        private static void SetItems(StandInKitchenOrder kitchenOrder, KitchenOrderItemProcessingStatus[] items) =>
+            kitchenOrder.Items = items.Select((s, i) => new StandInKitchenItem(i < kitchenOrder.Items.Count ? kitchenOrder.Items[i] : null, s)).ToList();
 
         /// <summary>Removes an order and its kitchen order.</summary>
         public bool RemoveOrder(int number)
@@ -110,6 +174,15 @@ namespace Brarovo.Front.Api.StandIn
             orderChanged.OnNext(new EntityChangedEventArgs<IOrder>(EntityChangeType.Removed, order));
             return true;
         }
+
+        // --- the product catalogue ---
+
+        public void PutProduct(Guid id, string name, decimal price) => products[id] = new StandInProduct { Id = id, Name = name, Price = price };
+
+        public void PutProductSize(Guid id, string name) => sizes[id] = new StandInProductSize { Id = id, Name = name };
+
+        /// <summary>The price of a product in a size; a size without one has no price of its own.</summary>
+        public void PutSizePrice(Guid productId, Guid sizeId, decimal price) => sizePrices[(productId, sizeId)] = price;
 
         public void PublishExternalNotification(string key, string body) => ExternalSubject(key).OnNext(body);
 
@@ -197,13 +270,18 @@ namespace Brarovo.Front.Api.StandIn
 
         public ICredentials GetDefaultCredentials() => null;
 
-        public IClient GetClientById(Guid clientId) => null;
+        public IClient GetClientById(Guid clientId)
+        {
+            lock (sync)
+                return clients.TryGetValue(clientId, out var client) ? client : null;
+        }
 
-        public IProduct TryGetProductById(Guid productId) => null;
+        public IProduct TryGetProductById(Guid productId) => products.TryGetValue(productId, out var product) ? product : null;
 
-        public IProductSize TryGetProductSizeById(Guid productSizeId) => null;
+        public IProductSize TryGetProductSizeById(Guid productSizeId) => sizes.TryGetValue(productSizeId, out var size) ? size : null;
 
-        public decimal? GetPrice(IProduct product, IProductSize size, object priceCategory, DateTime date) => product?.Price;
+        public decimal? GetPrice(IProduct product, IProductSize size, object priceCategory, DateTime date) =>
+            size == null ? product?.Price : sizePrices.TryGetValue((product.Id, size.Id), out var price) ? price : (decimal?)null;
 
         public ITerminal GetHostTerminal() => Terminal;
 
@@ -258,7 +336,7 @@ namespace Brarovo.Front.Api.StandIn
         public OrderServiceTypes OrderServiceType { get; set; }
     }
 
-    public sealed class StandInOrder : IOrder
+    public class StandInOrder : IOrder
     {
         public Guid Id { get; set; }
         public int Number { get; set; }
@@ -272,6 +350,66 @@ namespace Brarovo.Front.Api.StandIn
         public IReadOnlyList<Guid> CustomerIds { get; set; } = new List<Guid>();
         [Newtonsoft.Json.JsonIgnore]
         public Dictionary<string, ExternalDataItem> ExternalData { get; } = new Dictionary<string, ExternalDataItem>();
+    }
+
+    public sealed class StandInDeliveryOrder : StandInOrder, IDeliveryOrder
+    {
+        public DeliveryStatus DeliveryStatus { get; set; }
+        public DateTime? CookingFinishTime { get; set; }
+        public string ClientName { get; set; }
+        public string Phone { get; set; }
+        public INamed Courier { get; set; }
+        public DateTime? PredictedDeliveryTime { get; set; }
+        public TimeSpan? ExpectedDuration { get; set; }
+        public DateTime? SendTime { get; set; }
+        public TimeSpan? Duration { get; set; }
+        public DateTime? ActualDeliverTime { get; set; }
+        public string Comment { get; set; }
+        public DateTime ExpectedDeliverTime { get; set; }
+        public INamed CancelCause { get; set; }
+        public string CancelComment { get; set; }
+        public DateTime? CancelTime { get; set; }
+    }
+
+    public sealed class StandInProduct : IProduct
+    {
+        public Guid Id { get; set; }
+        public string Name { get; set; }
+        public string KitchenName => Name;
+        public decimal Price { get; set; }
+        public INamed CookingPlaceType => null;
+    }
+
+    public sealed class StandInProductSize : IProductSize
+    {
+        public Guid Id { get; set; }
+        public string Name { get; set; }
+        public string KitchenName => Name;
+    }
+
+    public sealed class StandInNamed : INamed
+    {
+        public Guid Id { get; set; }
+        public string Name { get; set; }
+    }
+
+    public sealed class StandInTable : ITable
+    {
+        public Guid Id { get; set; }
+        public int Number { get; set; }
+    }
+
+    public sealed class StandInClient : IClient
+    {
+        public Guid Id { get; set; }
+        public string Name { get; set; }
+        public IReadOnlyList<IPhone> Phones { get; set; } = new List<IPhone>();
+    }
+
+    public sealed class StandInPhone : IPhone
+    {
+        public string Value { get; set; }
+        public bool IsMain { get; set; }
     }
 
     public sealed class StandInKitchenOrder : IKitchenOrder

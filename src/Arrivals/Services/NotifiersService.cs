@@ -259,7 +259,7 @@ namespace Brarovo.Front.Api.Arrivals.Services
                     // These are added after the balancer filter, so Clear or Deleted flags do not
                     // remove them.
                     var notRelatedKitchenOrders = kitchenOrders
-                        .Where(x => !resultOrders.Any(o => o.Id == x.BaseOrderId))
+                        .Where(x => !orders.Any(o => o.Id == x.BaseOrderId))
                         .Select(kitchenOrder => orderFactory.MakeOrder(kitchenOrder, appSettings.LogDebug))
                         .Where(o => o != null)
                         .ToList();

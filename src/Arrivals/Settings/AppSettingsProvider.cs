@@ -752,6 +752,7 @@ namespace Brarovo.Front.Api.Arrivals.Settings
             Bool(nameof(AppSettings.WorkWithoutKitchen), s => s.WorkWithoutKitchen, (s, v) => s.WorkWithoutKitchen = v),
             Bool(nameof(AppSettings.HideExternalNumbers), s => s.HideExternalNumbers, (s, v) => s.HideExternalNumbers = v),
             Bool(nameof(AppSettings.LogDebug), s => s.LogDebug, (s, v) => s.LogDebug = v),
+            Bool(nameof(AppSettings.ShowKitchenOrderFromAllGroup), s => s.ShowKitchenOrderFromAllGroup, (s, v) => s.ShowKitchenOrderFromAllGroup = v),
             Bool($"{nameof(AppSettings.TestExternalData)}.{nameof(TestExternalData.IsActive)}", s => s.TestExternalData.IsActive, (s, v) => s.TestExternalData.IsActive = v),
             Text($"{nameof(AppSettings.TestExternalData)}.{nameof(TestExternalData.Key)}", s => s.TestExternalData.Key, (s, v) => s.TestExternalData.Key = v),
             Text($"{nameof(AppSettings.TestExternalData)}.{nameof(TestExternalData.Value)}", s => s.TestExternalData.Value, (s, v) => s.TestExternalData.Value = v),
