@@ -1,7 +1,11 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Net.Http;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using Brarovo.Front.Api.Arrivals.Settings;
 using Brarovo.Front.Api.Data.Kitchen;
 using Brarovo.Front.Api.Data.Orders;
 using Microsoft.AspNetCore.SignalR.Client;
@@ -21,13 +25,13 @@ namespace Arrivals.Tests
         public async Task AHostOrderReachesTheScreenMovesOnWithItsKitchenStatusAndLeavesWhenDeleted()
         {
             fixture.Host.PutOrder(501, OrderStatus.New, "Common", KitchenOrderItemProcessingStatus.Processing1);
-            Assert.Equal("Processing1", (string)(await WaitForOrder(501, null, o => o != null))["kitchenStatus"]);
+            Assert.Equal("Processing1", (string)(await fixture.Http.WaitForOrder(501, null, o => o != null))["kitchenStatus"]);
 
             fixture.Host.PutOrder(501, OrderStatus.New, "Common", KitchenOrderItemProcessingStatus.Processed);
-            await WaitForOrder(501, null, o => (string)o?["kitchenStatus"] == "Processed");
+            await fixture.Http.WaitForOrder(501, null, o => (string)o?["kitchenStatus"] == "Processed");
 
             fixture.Host.PutOrder(501, OrderStatus.Deleted, "Common", KitchenOrderItemProcessingStatus.Processed);
-            await WaitForOrder(501, null, o => o == null);
+            await fixture.Http.WaitForOrder(501, null, o => o == null);
         }
 
         [Fact]
@@ -54,34 +58,81 @@ namespace Arrivals.Tests
         {
             var settings = "{\"displayId\":\"only-delivery\",\"orderTypes\":{\"mode\":\"Show\",\"values\":[\"deliverybycourier\"]}," +
                 "\"areas\":[{\"uuid\":\"a1\",\"statusType\":\"Kitchen\",\"statuses\":[\"Processing1\"]}]}";
-            var posted = await fixture.Http.PostAsync("api/screenSettings/updateScreenSettings", new StringContent(settings, Encoding.UTF8, "application/json"));
-            posted.EnsureSuccessStatusCode();
+            await fixture.Http.PostScreenSettings(settings);
 
             fixture.Host.PutOrder(502, OrderStatus.New, "Common", KitchenOrderItemProcessingStatus.Processing1);
             fixture.Host.PutOrder(503, OrderStatus.New, "DeliveryByCourier", KitchenOrderItemProcessingStatus.Processing1);
-            await WaitForOrder(503, "only-delivery", o => o != null);
-            await WaitForOrder(502, null, o => o != null);
-            Assert.Null(await FindOrder(502, "only-delivery"));
+            await fixture.Http.WaitForOrder(503, "only-delivery", o => o != null);
+            await fixture.Http.WaitForOrder(502, null, o => o != null);
+            Assert.Null(await fixture.Http.FindOrder(502, "only-delivery"));
         }
 
-        private async Task<JToken> WaitForOrder(int number, string displayId, System.Func<JToken, bool> until)
+        [Fact]
+        public async Task ADeliveryOrderShowsItsDeliveryDataAndMovesBetweenAreasOfDeliveryStatuses()
         {
-            JToken order = null;
-            for (var i = 0; i < 50; i++)
-            {
-                order = await FindOrder(number, displayId);
-                if (until(order)) return order;
-                await Task.Delay(100);
-            }
-            Assert.Fail($"order {number} never reached the expected state; last seen: {order}");
-            return null;
+            await fixture.Http.PostScreenSettings("{\"displayId\":\"by-delivery\",\"areas\":[" +
+                "{\"uuid\":\"cooking\",\"statusType\":\"Delivery\",\"statuses\":[\"CookingStarted\"]}," +
+                "{\"uuid\":\"onway\",\"statusType\":\"Delivery\",\"statuses\":[\"OnWay\"]}]}");
+            var details = new Dictionary<string, string> { ["delivery"] = "CookingStarted", ["client"] = "Ann", ["phone"] = "+100", ["courier"] = "Bob" };
+            fixture.Host.PutOrder(510, OrderStatus.Bill, "DeliveryByCourier", details, KitchenOrderItemProcessingStatus.Processing1);
+
+            var order = await fixture.Http.WaitForOrder(510, null, o => o != null);
+            Assert.True((bool)order["isDelivery"]);
+            Assert.Equal(("CookingStarted", "Ann", "+100", "Bob"),
+                ((string)order["deliveryStatus"], (string)order["clientName"], (string)order["clientPhoneNumber"], (string)order["courierName"]));
+            await OrderJson.Eventually(async () => (await AreaNumbers("by-delivery", "cooking")).Contains(510), "order 510 in the cooking area");
+
+            fixture.Host.PutOrder(510, OrderStatus.Bill, "DeliveryByCourier", new Dictionary<string, string> { ["delivery"] = "OnWay" }, KitchenOrderItemProcessingStatus.Processing1);
+            await OrderJson.Eventually(async () => (await AreaNumbers("by-delivery", "onway")).Contains(510), "order 510 in the on-way area");
+            Assert.DoesNotContain(510, await AreaNumbers("by-delivery", "cooking"));
         }
 
-        private async Task<JToken> FindOrder(int number, string displayId)
+        [Fact]
+        public async Task TableSourceAndExternalNumberShowAndADisplayOfOneTableLeavesOtherOrdersOut()
         {
-            var body = await fixture.Http.GetStringAsync("api/orders/getorders" + (displayId == null ? "" : "?displayId=" + displayId));
-            return JObject.Parse(body)["orders"]?.FirstOrDefaultNumber(number);
+            await fixture.Http.PostScreenSettings("{\"displayId\":\"table-7\",\"tables\":{\"mode\":\"Show\",\"values\":[\"7\"]}," +
+                "\"areas\":[{\"uuid\":\"a1\",\"statuses\":[\"Processing1\"]}]}");
+            var details = new Dictionary<string, string> { ["table"] = "7", ["source"] = "kiosk", ["externalNumber"] = "E12" };
+            fixture.Host.PutOrder(511, OrderStatus.New, "Common", details, KitchenOrderItemProcessingStatus.Processing1);
+            fixture.Host.PutOrder(512, OrderStatus.New, "Common", KitchenOrderItemProcessingStatus.Processing1);
+
+            var shown = await fixture.Http.WaitForOrder(511, "table-7", o => o != null);
+            Assert.Equal(("7", "kiosk", "E12"), ((string)shown["tableNumber"], (string)shown["sourceName"], (string)shown["externalNumber"]));
+            await fixture.Http.WaitForOrder(512, null, o => o != null);
+            Assert.Null(await fixture.Http.FindOrder(512, "table-7"));
         }
+
+        [Fact]
+        public async Task AnOrderOfACustomerShowsTheCustomersNameAndMainPhone()
+        {
+            fixture.Host.PutOrder(513, OrderStatus.New, "Common", new Dictionary<string, string> { ["customer"] = "Carl", ["customerPhones"] = "111,222*" });
+
+            var order = await fixture.Http.WaitForOrder(513, null, o => o != null);
+            Assert.Equal(("Carl", "222"), ((string)order["clientName"], (string)order["clientPhoneNumber"]));
+        }
+
+        [Fact]
+        public async Task AnOrderWithPickupCellDataShowsItsBoxAndCabinet()
+        {
+            var cells = "{\"cells\":[{\"num\":\"3\",\"cabinet_num\":\"A1\"}]}";
+            fixture.Host.PutOrder(514, OrderStatus.New, "Common", new Dictionary<string, string> { [PickupCellsSettings.DefaultExternalDataKey] = cells });
+
+            var order = await fixture.Http.WaitForOrder(514, null, o => o != null);
+            Assert.Equal(("3", "A1"), ((string)order["boxNum"], (string)order["cabinetNum"]));
+        }
+
+        [Fact]
+        public async Task AKitchenOrderOfAnotherGroupStaysOffTheScreenWhileShowKitchenOrderFromAllGroupIsFalse()
+        {
+            fixture.Host.PutKitchenOrder(515, KitchenOrderItemProcessingStatus.Processing2);
+            fixture.Host.PutOrder(516, OrderStatus.New, "Common", KitchenOrderItemProcessingStatus.Processing1);
+
+            await fixture.Http.WaitForOrder(516, null, o => o != null);
+            Assert.Null(await fixture.Http.FindOrder(515, null));
+        }
+
+        private async Task<List<int>> AreaNumbers(string displayId, string area) =>
+            (await fixture.Http.GetOrders(displayId))["areas"][area].Select(o => (int)o["number"]).ToList();
     }
 
     internal static class OrderJson
@@ -90,6 +141,39 @@ namespace Arrivals.Tests
         {
             foreach (var order in orders)
                 if ((int?)order["number"] == number) return order;
+            return null;
+        }
+
+        public static async Task PostScreenSettings(this HttpClient http, string settings) =>
+            (await http.PostAsync("api/screenSettings/updateScreenSettings", new StringContent(settings, Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
+
+        /// <summary>The orders answer of a display, or of all displays when displayId is null.</summary>
+        public static async Task<JObject> GetOrders(this HttpClient http, string displayId = null) =>
+            JObject.Parse(await http.GetStringAsync("api/orders/getorders" + (displayId == null ? "" : "?displayId=" + displayId)));
+
+        public static async Task<JToken> FindOrder(this HttpClient http, int number, string displayId) =>
+            (await http.GetOrders(displayId))["orders"]?.FirstOrDefaultNumber(number);
+
+        public static async Task Eventually(Func<Task<bool>> condition, string what)
+        {
+            for (var i = 0; i < 50; i++)
+            {
+                if (await condition()) return;
+                await Task.Delay(100);
+            }
+            Assert.Fail("never: " + what);
+        }
+
+        public static async Task<JToken> WaitForOrder(this HttpClient http, int number, string displayId, Func<JToken, bool> until)
+        {
+            JToken order = null;
+            for (var i = 0; i < 50; i++)
+            {
+                order = await http.FindOrder(number, displayId);
+                if (until(order)) return order;
+                await Task.Delay(100);
+            }
+            Assert.Fail($"order {number} never reached the expected state; last seen: {order}");
             return null;
         }
     }

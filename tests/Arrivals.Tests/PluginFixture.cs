@@ -33,10 +33,16 @@ namespace Arrivals.Tests
                 $"<add key=\"ImagesServiceAddress\" value=\"{Cloud.Address}\" />" +
                 "<add key=\"DefaultCallTimeout\" value=\"00:00:01\" />" +
                 "<add key=\"UpdateFrequencyInSeconds\" value=\"00:00:01\" />" +
+                "<add key=\"PickupCells.IsActive\" value=\"True\" />" +
                 "</appSettings></configuration>");
+            // A balancer entry left from two days ago, for the cafe session test.
+            File.WriteAllText(Path.Combine(Root, "data", "externalData.json"),
+                $"[{{\"KitchenOrderId\":\"{OutdatedBalancerEntry}\",\"LastUpdated\":\"{DateTime.Now.AddDays(-2):s}\"}}]");
             Plugin = new ArrivalsPlugin();
             Http = new HttpClient { BaseAddress = new Uri($"http://localhost:{Port}/") };
         }
+
+        public Guid OutdatedBalancerEntry { get; } = Guid.NewGuid();
 
         public string Root { get; }
         public StringWriter Log { get; }
@@ -51,7 +57,7 @@ namespace Arrivals.Tests
         public HubConnection ScreenConnection() =>
             new HubConnectionBuilder().WithUrl($"http://localhost:{Port}/api/hubs/arrivalsScreen").Build();
 
-        private static int FreePort()
+        internal static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();

@@ -24,6 +24,8 @@ namespace Arrivals.Tests
             using var legacy = new HttpClient();
             var legacyOrders = await legacy.GetAsync($"http://localhost:{fixture.LegacyPort}/api/orders/getorders");
             Assert.Equal(HttpStatusCode.OK, legacyOrders.StatusCode);
+            Assert.Contains("<title>Arrivals screen</title>", await legacy.GetStringAsync($"http://localhost:{fixture.LegacyPort}/"));
+            Assert.Contains("ArrivalsScreenApp launch disabled.", fixture.Log.ToString());
         }
 
         private static int Occurrences(string text, string part) => (text.Length - text.Replace(part, "").Length) / part.Length;
