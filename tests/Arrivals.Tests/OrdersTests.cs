@@ -80,10 +80,10 @@ namespace Arrivals.Tests
             Assert.True((bool)order["isDelivery"]);
             Assert.Equal(("CookingStarted", "Ann", "+100", "Bob"),
                 ((string)order["deliveryStatus"], (string)order["clientName"], (string)order["clientPhoneNumber"], (string)order["courierName"]));
-            await OrderJson.Eventually(async () => (await AreaNumbers("by-delivery", "cooking")).Contains(510), "order 510 in the cooking area");
+            await OrderJson.Eventually(async () => (await AreaNumbers("by-delivery", "cooking")).Contains(510), () => "order 510 never reached the cooking area");
 
             fixture.Host.PutOrder(510, OrderStatus.Bill, "DeliveryByCourier", new Dictionary<string, string> { ["delivery"] = "OnWay" }, KitchenOrderItemProcessingStatus.Processing1);
-            await OrderJson.Eventually(async () => (await AreaNumbers("by-delivery", "onway")).Contains(510), "order 510 in the on-way area");
+            await OrderJson.Eventually(async () => (await AreaNumbers("by-delivery", "onway")).Contains(510), () => "order 510 never reached the on-way area");
             Assert.DoesNotContain(510, await AreaNumbers("by-delivery", "cooking"));
         }
 
@@ -154,27 +154,23 @@ namespace Arrivals.Tests
         public static async Task<JToken> FindOrder(this HttpClient http, int number, string displayId) =>
             (await http.GetOrders(displayId))["orders"]?.FirstOrDefaultNumber(number);
 
-        public static async Task Eventually(Func<Task<bool>> condition, string what)
+        /// <summary>Polls the condition for five seconds; the failure names what never happened.</summary>
+        public static async Task Eventually(Func<Task<bool>> condition, Func<string> never)
         {
             for (var i = 0; i < 50; i++)
             {
                 if (await condition()) return;
                 await Task.Delay(100);
             }
-            Assert.Fail("never: " + what);
+            Assert.Fail(never());
         }
 
         public static async Task<JToken> WaitForOrder(this HttpClient http, int number, string displayId, Func<JToken, bool> until)
         {
             JToken order = null;
-            for (var i = 0; i < 50; i++)
-            {
-                order = await http.FindOrder(number, displayId);
-                if (until(order)) return order;
-                await Task.Delay(100);
-            }
-            Assert.Fail($"order {number} never reached the expected state; last seen: {order}");
-            return null;
+            await Eventually(async () => until(order = await http.FindOrder(number, displayId)),
+                () => $"order {number} never reached the expected state; last seen: {order}");
+            return order;
         }
     }
 }
