@@ -92,6 +92,8 @@ namespace Brarovo.Front.Api.Arrivals {
 
         public void Dispose()
         {
+            AppDomain.CurrentDomain.AssemblyResolve -= this.ResolveAssembly;
+            AppDomain.CurrentDomain.UnhandledException -= CurrentDomain_UnhandledException;
             this.webHost?.Dispose();
             this.legacyWebHost?.Dispose();
         }
@@ -112,7 +114,7 @@ namespace Brarovo.Front.Api.Arrivals {
                 if (assemblyLocalPath == null)
                     return null;
 
-                var assemblyPath = assemblyLocalPath + '/' + assemblyName + ".dll";
+                var assemblyPath = assemblyName == "System.Reactive" ? assemblyLocalPath + "/lib/System.Reactive.dll" : assemblyLocalPath + '/' + assemblyName + ".dll";
                 if (!File.Exists(assemblyPath))
                     return null;
 

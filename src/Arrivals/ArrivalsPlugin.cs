@@ -137,6 +137,8 @@ namespace Brarovo.Front.Api.Arrivals
         /// </summary>
         public void Dispose()
         {
+            AppDomain.CurrentDomain.AssemblyResolve -= ResolveAssembly;
+            AppDomain.CurrentDomain.UnhandledException -= CurrentDomain_UnhandledException;
             webHost?.Dispose();
             legacyWebHost?.Dispose();
         }
@@ -157,11 +159,10 @@ namespace Brarovo.Front.Api.Arrivals
                 var path = new AssemblyName(args.Name).Name;
                 var folder = Path.GetDirectoryName(Assembly.GetEntryAssembly()?.Location ?? Assembly.GetExecutingAssembly().Location);
                 if (folder == null) return null;
-                var completePath = folder + "/" + path + ".dll";
+                // System.Reactive is kept in the lib subfolder, so that is where it is looked for.
+                var completePath = path == "System.Reactive" ? folder + "/lib/System.Reactive.dll" : folder + "/" + path + ".dll";
                 // Не существующий файл просим ассамблировать другой ассамблировщик 
                 if (!File.Exists(completePath)) return null;
-                // System.Reactive is loaded from the lib subfolder, but only after the check above
-                // has found System.Reactive.dll in the main folder as well.
                 if (path == "System.Reactive")
                     return Assembly.LoadFrom(folder + "/lib/System.Reactive.dll");
                 return Assembly.LoadFrom(completePath);
@@ -294,7 +295,6 @@ namespace Brarovo.Front.Api.Arrivals
             {
                 app.ApplicationServices.GetRequiredService<PluginLogger>().Info("Web.api host stopping.");
             });
-            app.ApplicationServices.GetRequiredService<CloudContext>().Dispose();
 
             // The lock makes the second host wait until the first has finished these steps, then
             // skip them.
@@ -347,6 +347,9 @@ namespace Brarovo.Front.Api.Arrivals
                 }
 
                 var context = app.ApplicationServices.GetRequiredService<CloudContext>();
+                // Drops an earlier registration only here, so a later host, which skips this
+                // block, leaves the one made below in place.
+                context.Dispose();
                 var factory = new CloudServiceFactory(app.ApplicationServices);
                 try
                 {

@@ -108,10 +108,6 @@ namespace Brarovo.Front.Api.Arrivals {
                 logger.Info("Web.api host stopping.");
             });
 
-            // позволяет в случае перезапуска Web.Api путем вызова метода OnFrontInit, удалить старые секреты
-            var cloudContext = app.ApplicationServices.GetRequiredService<CloudContext>();
-            cloudContext.Dispose();
-
             var pluginClientSettingsService = app.ApplicationServices.GetRequiredService<ArrivalsScreenLauncher>();
             pluginClientSettingsService.CreateZipArchive();
 
@@ -142,7 +138,9 @@ namespace Brarovo.Front.Api.Arrivals {
                     return;
                 }
 
+                // позволяет в случае перезапуска Web.Api путем вызова метода OnFrontInit, удалить старые секреты
                 var cloudContextService = app.ApplicationServices.GetRequiredService<CloudContext>();
+                cloudContextService.Dispose();
                 var plg = new CloudServiceFactory(app.ApplicationServices);
                 try
                 {

@@ -12,8 +12,9 @@ using Xunit;
 namespace Arrivals.Tests
 {
     /// <summary>
-    /// The example host run as the README starts it, in its own process, for settings that the
-    /// plug-in reads once at start: the customer screen window and kitchen orders of all groups.
+    /// The example host run as the README starts it, in its own process, for what the plug-in
+    /// reads once at start: the customer screen window and kitchen orders of all groups settings,
+    /// and a balancer data file that cannot be read.
     /// </summary>
     public sealed class ExampleHostFixture : IDisposable
     {
@@ -26,6 +27,8 @@ namespace Arrivals.Tests
             Data = Path.Combine(Root, "data");
             Port = PluginFixture.FreePort();
             Directory.CreateDirectory(Path.Combine(Root, "configs"));
+            Directory.CreateDirectory(Data);
+            File.WriteAllText(Path.Combine(Data, "externalData.json"), BrokenExternalData);
             File.WriteAllText(Path.Combine(Root, "configs", "app.config"),
                 "<?xml version=\"1.0\" encoding=\"utf-8\"?><configuration><appSettings>" +
                 $"<add key=\"ServiceAddress\" value=\"http://localhost:{Port}\" />" +
@@ -52,6 +55,8 @@ namespace Arrivals.Tests
             WaitFor("Example host: plug-in started");
             Http = new HttpClient { BaseAddress = new Uri($"http://localhost:{Port}/") };
         }
+
+        public const string BrokenExternalData = "[{\"KitchenOrderId\":";
 
         public string Root { get; }
         public string Data { get; }
@@ -92,6 +97,13 @@ namespace Arrivals.Tests
             host.WaitFor("arrivalsScreen stand-in: orders: {\"orders\":");
             using var archive = ZipFile.OpenRead(Path.Combine(host.Data, "ArrivalsScreenApp.zip"));
             Assert.Contains("arrivalsScreen", archive.Entries.Select(e => e.FullName));
+        }
+
+        [Fact]
+        public void ABalancerDataFileThatCannotBeReadIsKeptBesideTheNewOne()
+        {
+            Assert.Equal(ExampleHostFixture.BrokenExternalData, File.ReadAllText(Path.Combine(host.Data, "externalData.json.bak")));
+            Assert.Equal("[]", File.ReadAllText(Path.Combine(host.Data, "externalData.json")));
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
+using Brarovo.Front.Api.CloudApi.Client;
 using Xunit;
 
 namespace Arrivals.Tests
@@ -16,6 +17,8 @@ namespace Arrivals.Tests
         public async Task BothHostsStartAndTheApiRoutesAnswer()
         {
             Assert.Equal(2, Occurrences(fixture.Log.ToString(), "Web.api host successfully started."));
+            // The second host's start leaves the cloud services that the first registered in place.
+            Assert.NotNull(CloudContext.Factory);
 
             var orders = await fixture.Http.GetAsync("api/orders/getorders");
             Assert.Equal(HttpStatusCode.OK, orders.StatusCode);

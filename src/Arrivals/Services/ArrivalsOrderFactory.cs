@@ -54,7 +54,7 @@ namespace Brarovo.Front.Api.Arrivals.Services
                 TableNumber = order?.Tables?.FirstOrDefault()?.Number.ToString() ?? kitchenOrder?.Table?.Number.ToString(),
                 OrderStatus = GetKitchenStatusName(order, kitchenOrder),
 
-                StartCookingTime = kitchenOrder?.Items?.OrderBy(x => x.Processing1BeginTime)?.FirstOrDefault(x => x.Processing1BeginTime.HasValue)?.Processing1BeginTime ?? order?.Items?.OrderBy(x => x.Status == OrderItemStatus.Deleted)?.LastOrDefault()?.PrintTime ?? order.BillTime,
+                StartCookingTime = kitchenOrder?.Items?.OrderBy(x => x.Processing1BeginTime)?.FirstOrDefault(x => x.Processing1BeginTime.HasValue)?.Processing1BeginTime ?? order?.Items?.OrderBy(x => x.Status != OrderItemStatus.Deleted)?.LastOrDefault()?.PrintTime ?? order.BillTime,
 
                 OrderCookingCompletedTime = kitchenOrder?.Items != null && kitchenOrder.Items.All(x => x.ProcessingCompleteTime != null) ? kitchenOrder?.Items?.OrderBy(x => x.ProcessingCompleteTime)?.LastOrDefault(x => x.ProcessingCompleteTime != null)?.ProcessingCompleteTime : null,
 

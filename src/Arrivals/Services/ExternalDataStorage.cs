@@ -30,6 +30,7 @@ namespace Brarovo.Front.Api.Arrivals.Services
 
         static ExternalDataStorage()
         {
+            var saveLoaded = true;
             try
             {
                 if (!File.Exists(FilePath))
@@ -47,15 +48,29 @@ namespace Brarovo.Front.Api.Arrivals.Services
                 Data = new ConcurrentDictionary<Guid, KitchenOrderData>(
                     list.ToDictionary(o => o.KitchenOrderId));
             }
-            catch
+            catch (Exception ex)
             {
                 Data = new ConcurrentDictionary<Guid, KitchenOrderData>();
+                PluginContext.Log.Error($"Failed to load '{FilePath}', starting with empty storage: {ex}");
+                // The file that could not be loaded is kept as ".bak" before the save below.
+                try
+                {
+                    File.Copy(FilePath, FilePath + ".bak", true);
+                }
+                catch (Exception copyException)
+                {
+                    PluginContext.Log.Error($"Failed to keep '{FilePath}', it is not overwritten now: {copyException}");
+                    saveLoaded = false;
+                }
             }
             finally
             {
-                // Runs on every path, so the file is rewritten right after loading with whatever
-                // the dictionary holds, including empty storage.
-                Save();
+                // Runs on every path but a failed copy above, so the file is rewritten right after
+                // loading with whatever the dictionary holds, including empty storage.
+                if (saveLoaded)
+                {
+                    Save();
+                }
             }
         }
 

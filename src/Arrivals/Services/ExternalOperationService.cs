@@ -100,9 +100,18 @@ namespace Brarovo.Front.Api.Arrivals.Services
         {
             PluginContext.Log.Info($"ExternalOperation PlaySound called by '{ctx.callerName}'. Request: {ctx.requestJson}");
 
-            // The body "null" yields a null request and "{}" yields a request with no
-            // SoundFilePath; both end in InvalidRequest, with different reasons.
-            var request = JsonConvert.DeserializeObject<PlaySoundRequest>(ctx.requestJson);
+            // A missing body, one that is not JSON, and the body "null" yield a null request, and
+            // "{}" yields a request with no SoundFilePath; both end in InvalidRequest, with
+            // different reasons.
+            PlaySoundRequest request = null;
+            try
+            {
+                request = JsonConvert.DeserializeObject<PlaySoundRequest>(ctx.requestJson);
+            }
+            catch (Exception ex) when (ex is JsonException || ex is ArgumentNullException)
+            {
+                PluginContext.Log.Warn($"ExternalOperation PlaySound: {ex.Message}");
+            }
             var path = request?.SoundFilePath;
             if (string.IsNullOrEmpty(path))
             {

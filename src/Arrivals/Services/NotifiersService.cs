@@ -314,7 +314,7 @@ namespace Brarovo.Front.Api.Arrivals.Services
                         {
                             addedItems.ForEach(order =>
                                 {
-                                    var client = new System.Net.Http.HttpClient
+                                    using var client = new System.Net.Http.HttpClient
                                     {
                                         BaseAddress = new Uri(appSettings.ExternalApiService.BaseUrl)
                                     };
@@ -330,12 +330,12 @@ namespace Brarovo.Front.Api.Arrivals.Services
                                         ReferenceLoopHandling = ReferenceLoopHandling.Ignore
                                     });
 
-                                    var content = new System.Net.Http.StringContent(requestBody, System.Text.Encoding.UTF8,
+                                    using var content = new System.Net.Http.StringContent(requestBody, System.Text.Encoding.UTF8,
                                         "application/json");
                                     PluginContext.Log.Info("sending request: " + appSettings.ExternalApiService.BaseUrl + "/speak " + requestBody);
                                     // Blocks while holding _updateLock, so a slow voice service
                                     // delays every other rebuild.
-                                    var httpResponseMessage = client.PostAsync("speak", content).GetAwaiter().GetResult();
+                                    using var httpResponseMessage = client.PostAsync("speak", content).GetAwaiter().GetResult();
                                     httpResponseMessage.EnsureSuccessStatusCode();
                                     var responseContent = httpResponseMessage.Content.ReadAsStringAsync().GetAwaiter().GetResult();
                                     PluginContext.Log.Info("response: " + responseContent);

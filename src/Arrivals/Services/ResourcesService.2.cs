@@ -293,7 +293,8 @@ namespace Brarovo.Front.Api.Arrivals.Services
 
 		private string ResolveUriToFileName(string uri)
 		{
-			var result = new Uri(uri);
+			// A relative or malformed uri gives no file name; its download then fails on its own.
+			if (!Uri.TryCreate(uri, UriKind.Absolute, out var result)) return null;
 			// Only the decoded path is used, so URIs that differ only in host or query share one
 			// cache file.
 			var fileName = FormatResourceName(WebUtility.UrlDecode(result.AbsolutePath));
@@ -302,11 +303,12 @@ namespace Brarovo.Front.Api.Arrivals.Services
 
 		private static string FormatResourceName(string resourceName)
 		{
-			// Keeps the last 50 characters, replaces "/" with "_" and trims underscores at both
-			// ends. For example, "/media/promo/a.png" becomes "media_promo_a.png". Longer paths
-			// with the same 50-character tail map to the same file.
+			// Keeps the last 50 characters, replaces "/", "\" and ":" with "_" and trims underscores
+			// at both ends, so the name stays inside the data folder. For example,
+			// "/media/promo/a.png" becomes "media_promo_a.png". Longer paths with the same
+			// 50-character tail map to the same file.
 			var fileNameLength = Math.Min(50, resourceName.Length);
-			return resourceName.Substring(resourceName.Length - fileNameLength, fileNameLength).Replace("/", "_").Trim('_');
+			return resourceName.Substring(resourceName.Length - fileNameLength, fileNameLength).Replace("/", "_").Replace("\\", "_").Replace(":", "_").Trim('_');
 		}
 
 
@@ -321,7 +323,7 @@ namespace Brarovo.Front.Api.Arrivals.Services
 			if (string.IsNullOrWhiteSpace(dto.Url))
 				throw new ArgumentException("URL is empty", nameof(dto));
 
-			var httpClient = new System.Net.Http.HttpClient();
+			using var httpClient = new System.Net.Http.HttpClient();
 			// Zero or negative timeouts are raised to 1 second.
 			httpClient.Timeout = TimeSpan.FromSeconds(Math.Max(1, dto.TimeoutSec));
 
@@ -337,7 +339,7 @@ namespace Brarovo.Front.Api.Arrivals.Services
 				finalUrl = $"{finalUrl}{sep}apiKey={Uri.EscapeDataString(dto.ApiKey)}";
 			}
 
-			var req = new System.Net.Http.HttpRequestMessage(method, finalUrl);
+			using var req = new System.Net.Http.HttpRequestMessage(method, finalUrl);
 
 			// Авторизация
 			if (string.Equals(dto.AuthType, "Bearer Token", StringComparison.OrdinalIgnoreCase) &&
@@ -377,7 +379,7 @@ namespace Brarovo.Front.Api.Arrivals.Services
 			}
 
 			// Отправка и разбор ответа
-			var response = httpClient.SendAsync(req, cancellationToken).GetAwaiter().GetResult();
+			using var response = httpClient.SendAsync(req, cancellationToken).GetAwaiter().GetResult();
 			var rawResponseBody = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
 			
 			// The full response body is written to the log.

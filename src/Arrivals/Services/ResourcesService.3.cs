@@ -139,7 +139,7 @@ namespace Brarovo.Front.Api.Arrivals.Services
         {
             if (string.IsNullOrWhiteSpace(dto.Url)) throw new ArgumentException("URL is empty", nameof(dto));
 
-            var client = new HttpClient { Timeout = TimeSpan.FromSeconds(Math.Max(1, dto.TimeoutSec)) };
+            using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(Math.Max(1, dto.TimeoutSec)) };
             var method = new HttpMethod(dto.Method?.ToUpperInvariant() ?? "GET");
 
             // Добавление apiKey в query параметры, если выбран "Query API key"
@@ -150,7 +150,7 @@ namespace Brarovo.Front.Api.Arrivals.Services
                 requestUrl = requestUrl + separator + "apiKey=" + Uri.EscapeDataString(dto.ApiKey);
             }
 
-            var req = new HttpRequestMessage(method, requestUrl);
+            using var req = new HttpRequestMessage(method, requestUrl);
 
             // Порядок проверки:
             // 1. Проверяем Bearer Token (прямой токен без преобразования)
@@ -188,7 +188,7 @@ namespace Brarovo.Front.Api.Arrivals.Services
                 req.Content = new StringContent(body, Encoding.UTF8, "application/json");
             }
 
-            var response = client.SendAsync(req, cancellationToken).GetAwaiter().GetResult();
+            using var response = client.SendAsync(req, cancellationToken).GetAwaiter().GetResult();
             var content = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
 
             PluginContext.Log.Info($"Counter response: Status={response.StatusCode}, Body={content}");
@@ -342,7 +342,8 @@ namespace Brarovo.Front.Api.Arrivals.Services
 
         string ResolveUriToFileName(string uri)
         {
-            var httpUri = new Uri(uri);
+            // A relative or malformed uri gives no file name; its download then fails on its own.
+            if (!Uri.TryCreate(uri, UriKind.Absolute, out var httpUri)) return null;
 
             var fileName = FormatResourceName(WebUtility.UrlDecode(httpUri.AbsolutePath));
             return Path.Combine(this.dataFolder, fileName);

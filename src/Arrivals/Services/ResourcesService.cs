@@ -138,7 +138,7 @@ namespace Brarovo.Front.Api.Arrivals.Services
             if (string.IsNullOrWhiteSpace(dto.Url))
                 throw new ArgumentException("URL is empty", nameof(dto));
 
-            var client = new HttpClient { Timeout = TimeSpan.FromSeconds(Math.Max(1, dto.TimeoutSec)) };
+            using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(Math.Max(1, dto.TimeoutSec)) };
             var method = new HttpMethod(dto.Method?.ToUpperInvariant() ?? "GET");
 
             var url = dto.Url;
@@ -148,7 +148,7 @@ namespace Brarovo.Front.Api.Arrivals.Services
                 url = url + sep + "apiKey=" + Uri.EscapeDataString(dto.ApiKey);
             }
 
-            var req = new HttpRequestMessage(method, url);
+            using var req = new HttpRequestMessage(method, url);
 
             if (string.Equals(dto.AuthType, "Bearer Token", StringComparison.OrdinalIgnoreCase) && !string.IsNullOrWhiteSpace(dto.BearerToken))
             {
@@ -181,7 +181,7 @@ namespace Brarovo.Front.Api.Arrivals.Services
                 req.Content = new StringContent(body, Encoding.UTF8, "application/json");
             }
 
-            var resp = client.SendAsync(req, cancellationToken).GetAwaiter().GetResult();
+            using var resp = client.SendAsync(req, cancellationToken).GetAwaiter().GetResult();
             var responseText = resp.Content.ReadAsStringAsync().GetAwaiter().GetResult();
 
             PluginContext.Log.Info($"Counter response: Status={resp.StatusCode}, Body={responseText}");
@@ -345,7 +345,8 @@ namespace Brarovo.Front.Api.Arrivals.Services
         /// <param name="uri">Uri of resource.</param>
         private string ResolveUriToFileName(string uri)
         {
-            var resourceUri = new Uri(uri);
+            // A relative or malformed uri gives no file name; its download then fails on its own.
+            if (!Uri.TryCreate(uri, UriKind.Absolute, out var resourceUri)) return null;
             var resourceName = FormatResourceName(WebUtility.UrlDecode(resourceUri.AbsolutePath));
             return Path.Combine(dataFolder, resourceName);
         }

@@ -385,33 +385,37 @@ namespace Brarovo.Front.Api.Arrivals.Services
         /// </summary>
         public void ReloadSettingsForSubscribe()
         {
-            try
+            // Waits for a running update, so the two never write the shared settings at once.
+            lock (updateLock)
             {
-                if (Environment.GetEnvironmentVariable("DEBUG_PLUGIN") == "true")
+                try
                 {
-                    var settings = ArrivalsDubugReader.ReadSettings(@"C:/test/data.txt");
-                    if (settings != null)
+                    if (Environment.GetEnvironmentVariable("DEBUG_PLUGIN") == "true")
                     {
-                        terminalSettings.Data = settings.Data;
-                        terminalSettings.Revision = settings.Revision;
-                        terminalSettings.HideExternalNumbers = appSettings.HideExternalNumbers;
-                        terminalSettings.CurrentTerminalGroupId = GetCurrentTerminalGroupId();
-                        log.Info($"Subscribe [Debug]: loaded settings from C:/test/data.txt. Revision: {settings.Revision}.");
-                        return;
+                        var settings = ArrivalsDubugReader.ReadSettings(@"C:/test/data.txt");
+                        if (settings != null)
+                        {
+                            terminalSettings.Data = settings.Data;
+                            terminalSettings.Revision = settings.Revision;
+                            terminalSettings.HideExternalNumbers = appSettings.HideExternalNumbers;
+                            terminalSettings.CurrentTerminalGroupId = GetCurrentTerminalGroupId();
+                            log.Info($"Subscribe [Debug]: loaded settings from C:/test/data.txt. Revision: {settings.Revision}.");
+                            return;
+                        }
+
+                        log.Error("Subscribe [Debug]: settings file not found or invalid. Fallback to stored settings.");
                     }
 
-                    log.Error("Subscribe [Debug]: settings file not found or invalid. Fallback to stored settings.");
+                    using (var dataCtx = dataContextFactory.GetDataContext())
+                    {
+                        LoadLastTerminalSettings(dataCtx);
+                        log.Info($"Subscribe: loaded cached settings from data.json. Revision: {terminalSettings.Revision}.");
+                    }
                 }
-
-                using (var dataCtx = dataContextFactory.GetDataContext())
+                catch (Exception ex)
                 {
-                    LoadLastTerminalSettings(dataCtx);
-                    log.Info($"Subscribe: loaded cached settings from data.json. Revision: {terminalSettings.Revision}.");
+                    log.Error($"ReloadSettingsForSubscribe error: {ex.Message}.", ex);
                 }
-            }
-            catch (Exception ex)
-            {
-                log.Error($"ReloadSettingsForSubscribe error: {ex.Message}.", ex);
             }
         }
 
@@ -478,15 +482,15 @@ namespace Brarovo.Front.Api.Arrivals.Services
                 var currentProcess = processes[0];
                 ulong mem = MemoryStatus.CreateInstance().TotalPhys;
 
-                PerformanceCounter ramCounter = new PerformanceCounter("Memory", "Available MBytes");
+                using PerformanceCounter ramCounter = new PerformanceCounter("Memory", "Available MBytes");
 
-                PerformanceCounter cpuCounter =
+                using PerformanceCounter cpuCounter =
                     new PerformanceCounter("Processor", "% Processor Time", "_Total");
 
                 // The first NextValue of a new processor counter is typically 0, because a rate
                 // needs two samples.
                 PluginContext.Log.Info($"{method} LogPerf:cpu NextValue: {cpuCounter.NextValue()}");
-                PluginContext.Log.Info($"{method} LogPerf:CPU {cpuCounter} / ArrivalsScreenProcess:{currentProcess.WorkingSet64} / totalRAM:{mem / 1024 / 1024}Mb / freeRAM:{ramCounter.NextValue()}Mb");
+                PluginContext.Log.Info($"{method} LogPerf:CPU {cpuCounter.NextValue()} / ArrivalsScreenProcess:{currentProcess.WorkingSet64} / totalRAM:{mem / 1024 / 1024}Mb / freeRAM:{ramCounter.NextValue()}Mb");
             }
             catch (Exception e)
             {

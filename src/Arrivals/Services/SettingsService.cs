@@ -377,35 +377,39 @@ namespace Brarovo.Front.Api.Arrivals.Services
 		/// </summary>
 		public void ReloadSettingsForSubscribe()
 		{
-			try
+			// Waits for a running update, so the two never write the shared settings at once.
+			lock (updateLock)
 			{
-				if (Environment.GetEnvironmentVariable("DEBUG_PLUGIN") == "true")
+				try
 				{
-					TerminalSettings debugSettings = ArrivalsDubugReader.ReadSettings(@"C:/test/data.txt");
-
-					if (debugSettings != null)
+					if (Environment.GetEnvironmentVariable("DEBUG_PLUGIN") == "true")
 					{
-						terminalSettings.Data = debugSettings.Data;
-						terminalSettings.Revision = debugSettings.Revision;
-						terminalSettings.HideExternalNumbers = appSettings.HideExternalNumbers;
-						terminalSettings.LogDebug = appSettings.LogDebug;
-						terminalSettings.CurrentTerminalGroupId = GetCurrentTerminalGroupId();
-						log.Info($"Subscribe [Debug]: loaded settings from C:/test/data.txt. Revision: {debugSettings.Revision}.");
-						return;
+						TerminalSettings debugSettings = ArrivalsDubugReader.ReadSettings(@"C:/test/data.txt");
+
+						if (debugSettings != null)
+						{
+							terminalSettings.Data = debugSettings.Data;
+							terminalSettings.Revision = debugSettings.Revision;
+							terminalSettings.HideExternalNumbers = appSettings.HideExternalNumbers;
+							terminalSettings.LogDebug = appSettings.LogDebug;
+							terminalSettings.CurrentTerminalGroupId = GetCurrentTerminalGroupId();
+							log.Info($"Subscribe [Debug]: loaded settings from C:/test/data.txt. Revision: {debugSettings.Revision}.");
+							return;
+						}
+
+						log.Error("Subscribe [Debug]: settings file not found or invalid. Fallback to terminalSettings settings.");
 					}
 
-					log.Error("Subscribe [Debug]: settings file not found or invalid. Fallback to terminalSettings settings.");
+					using (var context = this.dataContextFactory.GetDataContext())
+					{
+						LoadLastTerminalSettings(context);
+						this.log.Info($"Subscribe: loaded cached settings from data.json. Revision: {terminalSettings.Revision}.");
+					}
 				}
-
-				using (var context = this.dataContextFactory.GetDataContext())
+				catch (Exception ex)
 				{
-					LoadLastTerminalSettings(context);
-					this.log.Info($"Subscribe: loaded cached settings from data.json. Revision: {terminalSettings.Revision}.");
+					log.Error("ReloadSettingsForSubscribe error: " + ex.Message + ".", ex);
 				}
-			}
-			catch (Exception ex)
-			{
-				log.Error("ReloadSettingsForSubscribe error: " + ex.Message + ".", ex);
 			}
 		}
 
@@ -641,12 +645,12 @@ namespace Brarovo.Front.Api.Arrivals.Services
 
 				// Bytes to MB. Example: 8589934592 gives 8192Mb.
 				ulong installedMemory = MemoryStatus.CreateInstance().TotalPhys;
-				PerformanceCounter ramCounter = new PerformanceCounter("Memory", "Available MBytes");
-				PerformanceCounter cpuCounter = new PerformanceCounter("Processor", "% Processor Time", "_Total");
+				using PerformanceCounter ramCounter = new PerformanceCounter("Memory", "Available MBytes");
+				using PerformanceCounter cpuCounter = new PerformanceCounter("Processor", "% Processor Time", "_Total");
 
 				PluginContext.Log.Info($"{method} LogPerf:cpu NextValue: {cpuCounter.NextValue()}");
 				PluginContext.Log.Info(
-					$"{method} LogPerf:CPU {cpuCounter} / ArrivalsScreenProcess:{currentProcess.WorkingSet64} / totalRAM:{installedMemory / 1024 / 1024}Mb / freeRAM:{ramCounter.NextValue()}Mb");
+					$"{method} LogPerf:CPU {cpuCounter.NextValue()} / ArrivalsScreenProcess:{currentProcess.WorkingSet64} / totalRAM:{installedMemory / 1024 / 1024}Mb / freeRAM:{ramCounter.NextValue()}Mb");
 			}
 			catch (Exception ex)
 			{

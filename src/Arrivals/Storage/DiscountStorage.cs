@@ -36,7 +36,7 @@ namespace Brarovo.Front.Api.Arrivals.Storage
 
         public static void AddData(DiscountData item)
         {
-            data.Add(item);
+            lock (lock_obj) data.Add(item);
         }
         public static void Save()
         {
@@ -60,7 +60,7 @@ namespace Brarovo.Front.Api.Arrivals.Storage
         }
         public static void Remove(DiscountData Data)
         {
-            data.Remove(Data);
+            lock (lock_obj) data.Remove(Data);
         }
     }
     public class DiscountData

@@ -21,7 +21,7 @@ namespace Brarovo.Front.Api.Arrivals.Storage
 
         /// <summary>
         /// Creates an empty data.json if none exists and leaves an existing file as is. Errors are
-        /// logged and rethrown, unlike SaveSettings, which only logs them.
+        /// logged and rethrown, as in SaveSettings.
         /// </summary>
         public void Initialize()
         {
@@ -62,6 +62,7 @@ namespace Brarovo.Front.Api.Arrivals.Storage
             catch (Exception ex)
             {
                 PluginContext.Log.Error($"Error during FileDataContext.SaveSettings(): {ex.Message}.", ex);
+                throw;
             }
             finally
             {
@@ -98,6 +99,7 @@ namespace Brarovo.Front.Api.Arrivals.Storage
         }
         public void Dispose()
         {
+            fileLock.Dispose();
         }
     }
 }

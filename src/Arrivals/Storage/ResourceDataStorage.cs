@@ -34,7 +34,7 @@ namespace Brarovo.Front.Api.Arrivals.Storage
         /// </summary>
         public static void AddData(string item)
         {
-            data.Add(item);
+            lock (lock_obj) data.Add(item);
             Save();
         }
 
@@ -62,9 +62,12 @@ namespace Brarovo.Front.Api.Arrivals.Storage
         {
             data.Remove(Data);
         }
+        /// <summary>
+        /// Returns a copy, so callers can enumerate it while another thread adds an item.
+        /// </summary>
         internal static List<string> GetData()
         {
-            return data;
+            lock (lock_obj) return data.ToList();
         }
     }
 }

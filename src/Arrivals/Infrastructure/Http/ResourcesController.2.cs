@@ -100,8 +100,8 @@ namespace Brarovo.Front.Api.Arrivals.Infrastructure.Http
         public async Task<IActionResult> ResourceError([FromQuery] string resourceId) 
         {
             // The text after "?resourceId=" is used as the actual id, e.g.
-            // "page?resourceId=img.png" gives "img.png".
-            resourceId = resourceId?.Split(new[] { "?resourceId=" }, StringSplitOptions.RemoveEmptyEntries)[1];
+            // "page?resourceId=img.png" gives "img.png"; a value without the marker is the id.
+            resourceId = resourceId?.Split(new[] { "?resourceId=" }, StringSplitOptions.RemoveEmptyEntries)[^1];
             if (resourceId == null)
                 throw new ArgumentNullException(nameof(resourceId));
             
@@ -109,7 +109,7 @@ namespace Brarovo.Front.Api.Arrivals.Infrastructure.Http
             var fileStream = await resourcesService.GetArrivalsResourceById(request);
             if (fileStream == null)
                 return StatusCode(StatusCodes.Status404NotFound, "Unable to find resource by specified id.");
-
+            fileStream.Dispose();
             
             PluginContext.Log.Warn($"ResourceError for resourceId {resourceId}");
             

@@ -67,8 +67,8 @@ namespace Brarovo.Front.Api.Arrivals.Infrastructure.Http
         public async Task<IActionResult> ResourceError([FromQuery] string resourceId)
         {
             // Expects the full failing URL in resourceId, e.g. "x?resourceId=a.png" gives "a.png".
-            // Without the marker, indexing [1] throws.
-            resourceId = resourceId?.Split(new[] { "?resourceId=" }, StringSplitOptions.RemoveEmptyEntries)[1];
+            // Without the marker, the whole value is the id.
+            resourceId = resourceId?.Split(new[] { "?resourceId=" }, StringSplitOptions.RemoveEmptyEntries)[^1];
             
             if (resourceId == null) throw new ArgumentNullException(nameof(resourceId));
 
@@ -77,6 +77,7 @@ namespace Brarovo.Front.Api.Arrivals.Infrastructure.Http
 
             if (resource == null)
                 return StatusCode(404, "Unable to find resource by specified id.");
+            resource.Dispose();
             
             PluginContext.Log.Warn($"ResourceError for resourceId {resourceId}");
             

@@ -114,17 +114,18 @@ namespace Brarovo.Front.Api.Arrivals.Infrastructure.Http
         public async Task<IActionResult> ResourceError([FromQuery] string resourceId)
         {
             // The incoming value holds a second "?resourceId=" marker, and the part after it is
-            // taken as the id, so "x?resourceId=img.png" gives "img.png". A null value throws
-            // ArgumentNullException.
-            resourceId = resourceId?.Split(new string[] { $"?{nameof(resourceId)}=" }, StringSplitOptions.RemoveEmptyEntries)[1] ?? throw new ArgumentNullException(nameof(resourceId));
+            // taken as the id, so "x?resourceId=img.png" gives "img.png"; a value without the
+            // marker is the id itself. A null value throws ArgumentNullException.
+            resourceId = resourceId?.Split(new string[] { $"?{nameof(resourceId)}=" }, StringSplitOptions.RemoveEmptyEntries)[^1] ?? throw new ArgumentNullException(nameof(resourceId));
             var getResourceByIdRequest = new GetResourceByIdRequest(resourceId);
             var stream = await resourcesService.GetArrivalsResourceById(getResourceByIdRequest);
             // The opened stream only decides between a 404 and going on; it is not returned to the
-            // caller.
+            // caller, so it is closed here.
             if (stream is null)
             {
                 return StatusCode(404, "Unable to find resource by specified id.");
             }
+            stream.Dispose();
 
             PluginContext.Log.Warn($"ResourceError for resourceId {resourceId}");
             // The id is stored once; a repeat report finds the existing entry and adds nothing.

@@ -13,6 +13,6 @@ namespace Brarovo.Front.Api.Arrivals.Services.Contracts
         }
 
         [DataMember(IsRequired = true)]
-        public string ResourceId { get; }
+        public string ResourceId { get; private set; }
     }
 }

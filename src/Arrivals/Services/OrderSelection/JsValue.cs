@@ -641,6 +641,12 @@ namespace Brarovo.Front.Api.Arrivals.Services.OrderSelection
 
             // .NET pads the exponent with zeros - JavaScript does not.
             var mantissa = raw.Substring(0, exponent);
+            // JavaScript prints exponents down to -6 in full, e.g. "1.5E-06" gives "0.0000015".
+            var power = int.Parse(raw.Substring(exponent + 1), CultureInfo.InvariantCulture);
+            if (power < 0 && power >= -6)
+            {
+                return (mantissa.StartsWith("-") ? "-0." : "0.") + new string('0', -power - 1) + mantissa.TrimStart('-').Replace(".", "");
+            }
             // Example: "1E-07" gives mantissa "1", sign "-", digits "7", so "1e-7"; "1E+21" gives
             // "1e+21".
             var sign = raw[exponent + 1] == '-' ? "-" : "+";

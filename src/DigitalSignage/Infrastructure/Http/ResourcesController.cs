@@ -47,8 +47,8 @@ namespace Brarovo.Front.Api.DigitalSignage.Infrastructure.Http
 				{
 						// Expects the query value to contain an embedded "?resourceId=" and keeps
 						// the part after it. For example, "x?resourceId=abc" gives "abc". A value
-						// without the marker throws IndexOutOfRangeException.
-						resourceId = resourceId?.Split(new[] { "?resourceId=" }, StringSplitOptions.RemoveEmptyEntries)[1];
+						// without the marker is the id itself.
+						resourceId = resourceId?.Split(new[] { "?resourceId=" }, StringSplitOptions.RemoveEmptyEntries)[^1];
 						if (resourceId is null) throw new ArgumentNullException(nameof(resourceId));
 
 						var request = new GetResourceByIdRequest(resourceId);
@@ -56,6 +56,7 @@ namespace Brarovo.Front.Api.DigitalSignage.Infrastructure.Http
 
 						// A resource that is not cached gives 404 before anything is recorded.
 						if (stream is null) return StatusCode(404, "Unable to find resource by specified id.");
+						stream.Dispose();
 						PluginContext.Log.Warn($"ResourceError for resourceId {resourceId}");
 						// Each failing resource id is recorded once; repeated reports do not add
 						// duplicates.
