@@ -20,6 +20,7 @@ namespace Brarovo.Front.Api.Arrivals.Services {
 
         static ExternalDataStorage() {
             FilePath = Path.Combine(PluginContext.Integration.GetDataStorageDirectoryPath(), FileName);
+            var saveLoaded = true;
             try {
                 if (!File.Exists(FilePath)) {
                     PluginContext.Log.Info($"External data file not found at '{FilePath}', starting with empty storage.");
@@ -31,13 +32,23 @@ namespace Brarovo.Front.Api.Arrivals.Services {
                     // catch and starts with empty storage.
                     Data = new ConcurrentDictionary<Guid, KitchenOrderData>(items.ToDictionary(o => o.KitchenOrderId));
                 }
-            } catch {
+            } catch (Exception ex) {
                 Data = new ConcurrentDictionary<Guid, KitchenOrderData>();
+                PluginContext.Log.Error($"Failed to load '{FilePath}', starting with empty storage: {ex}");
+                // The file that could not be loaded is kept as ".bak" before the save below.
+                try {
+                    File.Copy(FilePath, FilePath + ".bak", true);
+                } catch (Exception copyException) {
+                    PluginContext.Log.Error($"Failed to keep '{FilePath}', it is not overwritten now: {copyException}");
+                    saveLoaded = false;
+                }
                 return;
             } finally {
-                // Runs on every path, including after the catch, so the file is rewritten from
+                // Runs on every path but a failed copy above, so the file is rewritten from
                 // whatever Data then holds.
-                Save();
+                if (saveLoaded) {
+                    Save();
+                }
             }
         }
 

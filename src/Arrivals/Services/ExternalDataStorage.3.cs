@@ -15,6 +15,7 @@ namespace Brarovo.Front.Api.Arrivals.Services
     {
         static ExternalDataStorage()
         {
+            var saveLoaded = true;
             try
             {
                 // A missing file, unreadable JSON or a duplicate KitchenOrderId all leave the
@@ -35,15 +36,29 @@ namespace Brarovo.Front.Api.Arrivals.Services
                         );
                 }
             }
-            catch
+            catch (Exception ex)
             {
                 Data = new ConcurrentDictionary<Guid, KitchenOrderData>();
+                PluginContext.Log.Error($"Failed to load '{FilePath}', starting with empty storage: {ex}");
+                // The file that could not be loaded is kept as ".bak" before the save below.
+                try
+                {
+                    File.Copy(FilePath, FilePath + ".bak", true);
+                }
+                catch (Exception copyException)
+                {
+                    PluginContext.Log.Error($"Failed to keep '{FilePath}', it is not overwritten now: {copyException}");
+                    saveLoaded = false;
+                }
             }
             finally
             {
-                // Runs on every path, so the file is rewritten at start even when it was absent or
-                // could not be parsed.
-                Save();
+                // Runs on every path but a failed copy above, so the file is rewritten at start
+                // even when it was absent or could not be parsed.
+                if (saveLoaded)
+                {
+                    Save();
+                }
             }
         }
 

@@ -80,9 +80,17 @@ namespace Brarovo.Front.Api.Arrivals.Services
 		{
 			PluginContext.Log.Info($@"ExternalOperation PlaySound called by '{ctx.caller}'. Request: {ctx.request}");
 
-			// A null or empty request string yields a null request, which is reported below.
-			// Malformed JSON throws out of this method because nothing here catches it.
-			PlaySoundRequest request = JsonConvert.DeserializeObject<PlaySoundRequest>(ctx.request);
+			// A missing, empty or malformed request string yields a null request, which is
+			// reported below.
+			PlaySoundRequest request = null;
+			try
+			{
+				request = JsonConvert.DeserializeObject<PlaySoundRequest>(ctx.request);
+			}
+			catch (Exception ex) when (ex is JsonException || ex is ArgumentNullException)
+			{
+				PluginContext.Log.Warn($"ExternalOperation PlaySound: {ex.Message}");
+			}
 			string soundFilePath = request?.SoundFilePath;
 
 			if (string.IsNullOrEmpty(soundFilePath))

@@ -36,9 +36,16 @@ namespace Brarovo.Front.Api.Arrivals.Services
         {
             PluginContext.Log.Info($"ExternalOperation PlaySound called by '{ctx.callerModuleId}'. Request: {ctx.input}");
 
-            // A null or "null" input deserializes to null; malformed JSON throws from here and is
-            // not caught in this method.
-            PlaySoundRequest request = JsonConvert.DeserializeObject<PlaySoundRequest>(ctx.input);
+            // A null, "null" or malformed input gives a null request.
+            PlaySoundRequest request = null;
+            try
+            {
+                request = JsonConvert.DeserializeObject<PlaySoundRequest>(ctx.input);
+            }
+            catch (Exception ex) when (ex is JsonException || ex is ArgumentNullException)
+            {
+                PluginContext.Log.Warn($"ExternalOperation PlaySound: {ex.Message}");
+            }
             var soundFilePath = request?.SoundFilePath;
 
             // Both a failed parse and an empty path end here, so the caller always gets

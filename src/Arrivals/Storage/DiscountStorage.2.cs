@@ -31,7 +31,7 @@ namespace Brarovo.Front.Api.Arrivals.Storage
 
 		public static void AddData(DiscountData item)
 		{
-			data.Add(item);
+			lock (lock_obj) data.Add(item);
 		}
 
 		public static void Save()
@@ -56,7 +56,7 @@ namespace Brarovo.Front.Api.Arrivals.Storage
 
 		public static void Remove(DiscountData Data)
 		{
-			data.Remove(Data);
+			lock (lock_obj) data.Remove(Data);
 		}
 	}
 

@@ -64,6 +64,7 @@ namespace Brarovo.Front.Api.Arrivals.Storage
             catch (Exception ex)
             {
                 PluginContext.Log.Error($"Error during FileDataContext.SaveSettings(): {ex.Message}.", ex);
+                throw;
             }
             finally {
                 fileLock.ExitWriteLock();
@@ -102,6 +103,6 @@ namespace Brarovo.Front.Api.Arrivals.Storage
 			}
 		}
 
-		public void Dispose() { }
+		public void Dispose() => fileLock.Dispose();
     }
 }

@@ -32,7 +32,7 @@ namespace Brarovo.Front.Api.Arrivals.Storage
 
 		public static void AddData(String item) 
 		{
-			data.Add(item);
+			lock (lock_obj) data.Add(item);
 			Save();
 		}
 
@@ -58,12 +58,12 @@ namespace Brarovo.Front.Api.Arrivals.Storage
 
 		public static void Remove(string Data) 
 		{
-			data.Remove(Data);
+			lock (lock_obj) data.Remove(Data);
 		}
 
 		internal static List<string> GetData()
 		{
-			return data;
+			lock (lock_obj) return data.ToList();
 		}
 	}
 }

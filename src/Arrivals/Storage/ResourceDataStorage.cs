@@ -60,7 +60,7 @@ namespace Brarovo.Front.Api.Arrivals.Storage
         }
         public static void Remove(string Data)
         {
-            data.Remove(Data);
+            lock (lock_obj) data.Remove(Data);
         }
         /// <summary>
         /// Returns a copy, so callers can enumerate it while another thread adds an item.

@@ -519,6 +519,10 @@ namespace Brarovo.Front.Api.Arrivals.Services.OrderSelection
             if (index < 0)
                 return shortest;
             string mantissa = shortest.Substring(0, index);
+            // JavaScript prints exponents down to -6 in full, e.g. "1.5E-06" gives "0.0000015".
+            int power = int.Parse(shortest.Substring(index + 1), CultureInfo.InvariantCulture);
+            if (power < 0 && power >= -6)
+                return (mantissa.StartsWith("-") ? "-0." : "0.") + new string('0', -power - 1) + mantissa.TrimStart('-').Replace(".", "");
             string sign = shortest[index + 1] == '-' ? "-" : "+";
             // Leading zeros in the exponent are dropped, so "1.5E-07" becomes "1.5e-7" and "1E+21"
             // becomes "1e+21".
