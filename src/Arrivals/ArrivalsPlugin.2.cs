@@ -118,8 +118,6 @@ namespace Brarovo.Front.Api.Arrivals {
                 if (!File.Exists(assemblyPath))
                     return null;
 
-                if (assemblyName == "System.Reactive")
-                    return System.Reflection.Assembly.LoadFrom(assemblyLocalPath + "/lib/System.Reactive.dll");
                 return System.Reflection.Assembly.LoadFrom(assemblyPath);
             }
             catch (Exception ex)

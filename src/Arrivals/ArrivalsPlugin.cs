@@ -163,8 +163,6 @@ namespace Brarovo.Front.Api.Arrivals
                 var completePath = path == "System.Reactive" ? folder + "/lib/System.Reactive.dll" : folder + "/" + path + ".dll";
                 // Не существующий файл просим ассамблировать другой ассамблировщик 
                 if (!File.Exists(completePath)) return null;
-                if (path == "System.Reactive")
-                    return Assembly.LoadFrom(folder + "/lib/System.Reactive.dll");
                 return Assembly.LoadFrom(completePath);
             }
             catch (Exception ex)
