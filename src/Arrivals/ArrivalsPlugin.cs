@@ -38,7 +38,7 @@ namespace Brarovo.Front.Api.Arrivals
         {
             // Subscribed before anything else runs, so dependencies kept next to the plugin can be
             // resolved from its folder.
-            AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(ResolveAssembly);
+            AppDomain.CurrentDomain.AssemblyResolve += ResolveAssembly;
             AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
 
             // This must run before the hosts are built, because Startup.ConfigureServices reads
@@ -72,9 +72,9 @@ namespace Brarovo.Front.Api.Arrivals
            // Services come only from the main host. If it failed to build, both stay null and no
            // external operations are registered.
            var externalOperationService =
-           webHost?.Services.GetService(typeof(ExternalOperationService)) as ExternalOperationService;
+           webHost?.Services.GetService<ExternalOperationService>();
             var settingsService =
-                webHost?.Services.GetService(typeof(SettingsService)) as SettingsService;
+                webHost?.Services.GetService<SettingsService>();
 
             if (externalOperationService != null)
             {
@@ -156,11 +156,11 @@ namespace Brarovo.Front.Api.Arrivals
         {
             try
             {
-                var path = new AssemblyName(args.Name).Name;
+                var assemblyName = new AssemblyName(args.Name).Name;
                 var folder = Path.GetDirectoryName(Assembly.GetEntryAssembly()?.Location ?? Assembly.GetExecutingAssembly().Location);
                 if (folder == null) return null;
                 // System.Reactive is kept in the lib subfolder, so that is where it is looked for.
-                var completePath = path == "System.Reactive" ? folder + "/lib/System.Reactive.dll" : folder + "/" + path + ".dll";
+                var completePath = assemblyName == "System.Reactive" ? folder + "/lib/System.Reactive.dll" : folder + "/" + assemblyName + ".dll";
                 // Не существующий файл просим ассамблировать другой ассамблировщик 
                 if (!File.Exists(completePath)) return null;
                 return Assembly.LoadFrom(completePath);
@@ -307,7 +307,7 @@ namespace Brarovo.Front.Api.Arrivals
                     var appSettings = app.ApplicationServices.GetRequiredService<Settings.AppSettings>();
                     if (appSettings.ShowCustomerScreenWindow)
                     {
-                        String serviceAddress = appSettings.ServiceAddress.Replace("*", "localhost");
+                        var serviceAddress = appSettings.ServiceAddress.Replace("*", "localhost");
                         app.ApplicationServices.GetRequiredService<ArrivalsScreenLauncher>().Launch(serviceAddress, appSettings);
                     }
                     else

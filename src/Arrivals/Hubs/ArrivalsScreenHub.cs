@@ -49,7 +49,7 @@ namespace Brarovo.Front.Api.Arrivals.Hubs
         public async Task RequestForceUpdate()
         {
             var result = settingsService.UpdateSettingsByRequest(true);
-            PluginContext.Log.Info($"RequestForceUpdate from client: {result.ToString()}");
+            PluginContext.Log.Info($"RequestForceUpdate from client: {result}");
             if (result == SettingsService.SettingsUpdateResult.Applied)
             {
                 await Clients.Caller.ArrivalsTerminalSettingsUpdated(terminalSettings,force:true);

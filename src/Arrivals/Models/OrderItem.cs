@@ -24,7 +24,7 @@ namespace Brarovo.Front.Api.Arrivals.Models
         public OrderItem(string name, string amount)
         {
             this.Name = name ?? throw new ArgumentNullException(nameof(name));
-            this.Amount = amount?.ToString();
+            this.Amount = amount;
             this.Price = null;
             this.Depth = 1;
             this.Status = null;

@@ -31,8 +31,8 @@ namespace Brarovo.Front.Api.Arrivals.Settings
         {
             // The two service addresses differ only in port, 9114 and 9116, and are stored as
             // plain text that the provider writes unchanged.
-            this.ServiceAddress = $"http://*:9114";
-            this.LegacyServiceAddress = $"http://*:9116";
+            this.ServiceAddress = "http://*:9114";
+            this.LegacyServiceAddress = "http://*:9116";
             // Empty means the image host that ArrivalsImagesClient names.
             this.ImagesServiceAddress = "";
             this.ShowCustomerScreenWindow = false;

@@ -1,12 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Linq;
-using System.Xml.Linq;
-using Microsoft.Extensions.Primitives;
 using Newtonsoft.Json;
-using static System.Collections.Specialized.BitVector32;
 
 namespace Brarovo.Front.Api.Arrivals.Storage
 {

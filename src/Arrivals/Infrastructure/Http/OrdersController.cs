@@ -30,7 +30,7 @@ namespace Brarovo.Front.Api.Arrivals.Infrastructure.Http
         {
             // A null order list from the screen becomes empty, so the response always contains an
             // Orders list.
-            var allOrders = customerScreen.Orders ?? new System.Collections.Generic.List<Order>();
+            var allOrders = customerScreen.Orders ?? new List<Order>();
 
             DisplaySelection sel = null;
             if (!string.IsNullOrWhiteSpace(displayId))
