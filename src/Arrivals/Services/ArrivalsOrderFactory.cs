@@ -8,16 +8,11 @@ using Brarovo.Front.Api.Arrivals.Settings;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static Brarovo.Front.Api.PluginContext;
 
 namespace Brarovo.Front.Api.Arrivals.Services
 {
     public class ArrivalsOrderFactory
     {
-        public ArrivalsOrderFactory()
-        {
-        }
-
         /// <summary>
         /// Формирование информации заказа для отображения покупателям на экране внешнего дисплея
         /// </summary>
@@ -81,8 +76,8 @@ namespace Brarovo.Front.Api.Arrivals.Services
                     PluginContext.Log.Info("deliveryOrder " + JsonConvert.SerializeObject(deliveryOrder, new JsonSerializerSettings { ReferenceLoopHandling = ReferenceLoopHandling.Ignore }));
                 }
                 result.IsDelivery = true;
-                result.DeliveryStatus = GetDiliveryStatus(deliveryOrder, kitchenOrder);
-                result.DeliveryStatusName = GetDiliveryStatusName(deliveryOrder, kitchenOrder);
+                result.DeliveryStatus = GetDeliveryStatus(deliveryOrder, kitchenOrder);
+                result.DeliveryStatusName = GetDeliveryStatusName(deliveryOrder, kitchenOrder);
                 result.CookingFinishTime = deliveryOrder.CookingFinishTime;
 
                 if (!string.IsNullOrWhiteSpace(deliveryOrder.ClientName))
@@ -143,12 +138,12 @@ namespace Brarovo.Front.Api.Arrivals.Services
                 {
                     PluginContext.Log.Info($"Trying to get external data for order {order.Number} with key {externalDataToShow.ExternalDataKey}");
                     var cellsRoot = new CellsRoot();
-                    var cellsRootCells = new List<cells>();
-                    var cellsRootCellsRoot = new cells();
-                    cellsRootCellsRoot.num = order.Tables[0].Number.ToString();
-                    cellsRootCellsRoot.cabinet_num = string.Join("-", order.Tables[0].Number, (int)order.Status);
-                    cellsRootCells.Add(cellsRootCellsRoot);
-                    cellsRoot.cells = cellsRootCells;
+                    var cellList = new List<cells>();
+                    var cell = new cells();
+                    cell.num = order.Tables[0].Number.ToString();
+                    cell.cabinet_num = string.Join("-", order.Tables[0].Number, (int)order.Status);
+                    cellList.Add(cell);
+                    cellsRoot.cells = cellList;
 
                     var data = new ExternalDataItem(JsonConvert.SerializeObject(cellsRoot), true);
                     PluginContext.Operations.AddOrderExternalData(externalDataToShow.ExternalDataKey, data, order, PluginContext.Operations.GetDefaultCredentials());
@@ -167,11 +162,11 @@ namespace Brarovo.Front.Api.Arrivals.Services
                         // logged and leaves BoxNum and CabinetNum unset instead of failing the
                         // whole record. Only the first cell is shown. An empty cells list throws
                         // inside the try and is logged the same way.
-                        var json = JsonConvert.DeserializeObject<CellsRoot>(externalData);
-                        if (json != null)
+                        var cellsRoot = JsonConvert.DeserializeObject<CellsRoot>(externalData);
+                        if (cellsRoot != null)
                         {
-                            result.BoxNum = json?.cells?[0]?.num?.ToString();
-                            result.CabinetNum = json?.cells?[0]?.cabinet_num?.ToString();
+                            result.BoxNum = cellsRoot.cells?[0]?.num;
+                            result.CabinetNum = cellsRoot.cells?[0]?.cabinet_num;
                         }
                     }
                     catch (Exception ex)
@@ -229,7 +224,7 @@ namespace Brarovo.Front.Api.Arrivals.Services
         /// <param name="deliveryOrder">Заказ</param>
         /// <param name="kitchenOrder">Заказ на кухне</param>
         /// <returns>Статус заказа</returns>
-        private string GetDiliveryStatus(IDeliveryOrder deliveryOrder, IKitchenOrder kitchenOrder)
+        private string GetDeliveryStatus(IDeliveryOrder deliveryOrder, IKitchenOrder kitchenOrder)
         {
             switch (deliveryOrder.DeliveryStatus)
             {
@@ -369,7 +364,7 @@ namespace Brarovo.Front.Api.Arrivals.Services
         /// <param name="deliveryOrder">Заказ</param>
         /// <param name="kitchenOrder">Заказ на кухне</param>
         /// <returns>Информация для отображения</returns>
-        private string GetDiliveryStatusName(IDeliveryOrder deliveryOrder, IKitchenOrder kitchenOrder)
+        private string GetDeliveryStatusName(IDeliveryOrder deliveryOrder, IKitchenOrder kitchenOrder)
         {
             switch (deliveryOrder.DeliveryStatus)
             {
@@ -397,7 +392,7 @@ namespace Brarovo.Front.Api.Arrivals.Services
                     break;
             }
 
-            // Mirrors the fallback in GetDiliveryStatus and must stay in step with it so that code
+            // Mirrors the fallback in GetDeliveryStatus and must stay in step with it so that code
             // and label match.
             if (kitchenOrder != null)
             {
@@ -497,13 +492,6 @@ namespace Brarovo.Front.Api.Arrivals.Services
         }
 
         /// <summary>
-        /// Формирование информации заказа для отображения покупателям на экране внешнего дисплея
-        /// </summary>
-        /// <param name="kitchenOrder">Заказ на кухне</param>
-        /// <returns>
-        /// Информация для отображения
-        /// </returns>
-        /// <summary>
         /// Ключ заказа кухни в кэше заказов: его идентификатор.
         /// </summary>
         internal static Guid GetOrderKey(IKitchenOrder kitchenOrder) => kitchenOrder.Id;
@@ -532,6 +520,13 @@ namespace Brarovo.Front.Api.Arrivals.Services
                 .FirstOrDefault(labels.Contains);
         }
 
+        /// <summary>
+        /// Формирование информации заказа для отображения покупателям на экране внешнего дисплея
+        /// </summary>
+        /// <param name="kitchenOrder">Заказ на кухне</param>
+        /// <returns>
+        /// Информация для отображения
+        /// </returns>
         internal Models.Order MakeOrder(IKitchenOrder kitchenOrder, bool logDebug)
         {
             if (kitchenOrder == null)
@@ -589,8 +584,8 @@ namespace Brarovo.Front.Api.Arrivals.Services
                     PluginContext.Log.Info(JsonConvert.SerializeObject(deliveryOrder, new JsonSerializerSettings { ReferenceLoopHandling = ReferenceLoopHandling.Ignore }));
                 }
                 result.IsDelivery = true;
-                result.DeliveryStatus = GetDiliveryStatus(deliveryOrder, kitchenOrder);
-                result.DeliveryStatusName = GetDiliveryStatusName(deliveryOrder, kitchenOrder);
+                result.DeliveryStatus = GetDeliveryStatus(deliveryOrder, kitchenOrder);
+                result.DeliveryStatusName = GetDeliveryStatusName(deliveryOrder, kitchenOrder);
                 result.CookingFinishTime = deliveryOrder.CookingFinishTime;
 
                 if (!string.IsNullOrWhiteSpace(deliveryOrder.ClientName))

@@ -6,7 +6,6 @@ using iikoTransport.Utils;
 using Microsoft.AspNetCore.SignalR;
 using Newtonsoft.Json;
 using Brarovo.Front.Api;
-using Brarovo.Front.Api.Arrivals.Services;
 using Brarovo.Front.Api.Data.Common;
 using Brarovo.Front.Api.Data.Kitchen;
 using Brarovo.Front.Api.Data.Orders;
@@ -94,18 +93,18 @@ namespace Brarovo.Front.Api.Arrivals.Services
         /// This only writes to ExternalDataStorage and does not rebuild the screen. A Clear or
         /// Deleted flag therefore takes effect on the next order or kitchen-order change.
         /// </summary>
-        private static void BalancerNotification(string obj)
+        private static void BalancerNotification(string payload)
         {
             try
             {
                 // An empty payload is logged and ignored, not stored.
-                if (string.IsNullOrWhiteSpace(obj))
+                if (string.IsNullOrWhiteSpace(payload))
                 {
-                    PluginContext.Log.Warn($"Empty body: {"Brarovo.Front.Api.KDSBalancePlugin.Data"}");
+                    PluginContext.Log.Warn("Empty body: Brarovo.Front.Api.KDSBalancePlugin.Data");
                     return;
                 }
 
-                KitchenOrderData data = JsonConvert.DeserializeObject<KitchenOrderData>(obj);
+                KitchenOrderData data = JsonConvert.DeserializeObject<KitchenOrderData>(payload);
                 PluginContext.Log.Info($"Write ExternalData {data.KitchenOrderId}, State = {data.State}");
                 ExternalDataStorage.AddOrUpdate(data);
             }
@@ -172,7 +171,7 @@ namespace Brarovo.Front.Api.Arrivals.Services
         /// <summary>
         /// Any kitchen order change rebuilds the whole screen; args is not read.
         /// </summary>
-        private void OnKitchenOrderChanged(Api.Data.Common.EntityChangedEventArgs<IKitchenOrder> args)
+        private void OnKitchenOrderChanged(EntityChangedEventArgs<IKitchenOrder> args)
         {
             try
             {
@@ -188,7 +187,7 @@ namespace Brarovo.Front.Api.Arrivals.Services
         /// <summary>
         /// Does the same full rebuild; the order is used only in the error log.
         /// </summary>
-        private void OnOrderChanged(Api.Data.Common.EntityChangedEventArgs<IOrder> args)
+        private void OnOrderChanged(EntityChangedEventArgs<IOrder> args)
         {
             SettingsService.TryLogPerformance("OnOrderChanged");
 
@@ -220,7 +219,7 @@ namespace Brarovo.Front.Api.Arrivals.Services
             {
                 // Snapshot taken before any change, compared with the final JSON to decide whether
                 // to push.
-                var prewiewsScreenData = customerScreen.ToJson();
+                var previousScreenData = customerScreen.ToJson();
                 if (customerScreen.Orders != null)
                 {
                     customerScreen.Orders = customerScreen.Orders.Where(x => x != null).ToList();
@@ -264,7 +263,7 @@ namespace Brarovo.Front.Api.Arrivals.Services
                         .Where(o => o != null)
                         .ToList();
 
-                    PluginContext.Log.Info($"Добавляем в экран заказов кухни не из группы терминала: {notRelatedKitchenOrders.Count()} шт.");
+                    PluginContext.Log.Info($"Добавляем в экран заказов кухни не из группы терминала: {notRelatedKitchenOrders.Count} шт.");
                     resultOrders.AddRange(notRelatedKitchenOrders);
                 }
 
@@ -350,14 +349,14 @@ namespace Brarovo.Front.Api.Arrivals.Services
                 }
 
                 var screenData = customerScreen.ToJson();
-                if (screenData != prewiewsScreenData)
+                if (screenData != previousScreenData)
                 {
 
                     // When DEBUG_PLUGIN is "true", orders from the test file replace the built
                     // ones just before the push. This happens after screenData was taken.
                     if (Environment.GetEnvironmentVariable("DEBUG_PLUGIN") == "true")
                     {
-                        var debugScreen = ArrivalsDubugReader.ReadOrders("C:/test/orders.txt");
+                        var debugScreen = ArrivalsDebugReader.ReadOrders("C:/test/orders.txt");
                         customerScreen.Orders = debugScreen.Orders;
                     }
 
@@ -365,7 +364,7 @@ namespace Brarovo.Front.Api.Arrivals.Services
                     // Logs the full JSON only with LogPerformance set or when the length changed
                     // by more than 40 characters. Otherwise only the first 20 characters are
                     // logged.
-                    if (appSettings.LogPerformance || Math.Abs(screenData.Length - prewiewsScreenData.Length) > 40)
+                    if (appSettings.LogPerformance || Math.Abs(screenData.Length - previousScreenData.Length) > 40)
                     {
                         PluginContext.Log.Info(eventName + ": " + screenData);
                     }

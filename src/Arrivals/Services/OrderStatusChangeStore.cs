@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json;
+using Brarovo.Front.Api.Arrivals.Services.OrderSelection;
 
 namespace Brarovo.Front.Api.Arrivals.Services
 {
@@ -205,7 +206,7 @@ namespace Brarovo.Front.Api.Arrivals.Services
                             if (string.IsNullOrWhiteSpace(record.StatusType))
                             {
                                 // Records with no type are treated as kitchen statuses.
-                                record.StatusType = "kitchenStatuses";
+                                record.StatusType = AreaStatusSelection.KitchenStatuses;
                                 modified = true;
                             }
                         }

@@ -32,9 +32,9 @@ namespace Brarovo.Front.Api.Arrivals.Services
         /// </summary>
         internal static List<Order> DeduplicateById(IEnumerable<Order> orders, string source)
         {
-            var source_list = orders.ToList();
+            var orderList = orders.ToList();
 
-            var duplicateGroups = source_list
+            var duplicateGroups = orderList
                 .Where(order => order.Id != Guid.Empty)
                 .GroupBy(order => order.Id)
                 .ToList();
@@ -50,7 +50,7 @@ namespace Brarovo.Front.Api.Arrivals.Services
             }
 
             var result = duplicateGroups.Select(group => group.First()).ToList();
-            result.AddRange(source_list.Where(order => order.Id == Guid.Empty));
+            result.AddRange(orderList.Where(order => order.Id == Guid.Empty));
             return result;
         }
     }

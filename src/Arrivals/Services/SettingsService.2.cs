@@ -187,7 +187,7 @@ namespace Brarovo.Front.Api.Arrivals.Services
             // notified.
             if (Environment.GetEnvironmentVariable("DEBUG_PLUGIN") == "true")
             {
-                var debugSettings = ArrivalsDubugReader.ReadSettings(@"C:/test/data.txt");
+                var debugSettings = ArrivalsDebugReader.ReadSettings(@"C:/test/data.txt");
                 if (debugSettings == null)
                 {
                     log.Error("UpdateSettings [Debug]: settings file not found or invalid. Skip update.");
@@ -392,7 +392,7 @@ namespace Brarovo.Front.Api.Arrivals.Services
                 {
                     if (Environment.GetEnvironmentVariable("DEBUG_PLUGIN") == "true")
                     {
-                        var settings = ArrivalsDubugReader.ReadSettings(@"C:/test/data.txt");
+                        var settings = ArrivalsDebugReader.ReadSettings(@"C:/test/data.txt");
                         if (settings != null)
                         {
                             terminalSettings.Data = settings.Data;

@@ -164,7 +164,7 @@ namespace Brarovo.Front.Api.Arrivals.Services
 		{
 			if (Environment.GetEnvironmentVariable("DEBUG_PLUGIN") == "true")
 			{
-				TerminalSettings debugSettings = ArrivalsDubugReader.ReadSettings(@"C:/test/data.txt");
+				TerminalSettings debugSettings = ArrivalsDebugReader.ReadSettings(@"C:/test/data.txt");
 
 				if (debugSettings == null)
 				{
@@ -384,7 +384,7 @@ namespace Brarovo.Front.Api.Arrivals.Services
 				{
 					if (Environment.GetEnvironmentVariable("DEBUG_PLUGIN") == "true")
 					{
-						TerminalSettings debugSettings = ArrivalsDubugReader.ReadSettings(@"C:/test/data.txt");
+						TerminalSettings debugSettings = ArrivalsDebugReader.ReadSettings(@"C:/test/data.txt");
 
 						if (debugSettings != null)
 						{
@@ -444,8 +444,7 @@ namespace Brarovo.Front.Api.Arrivals.Services
 		{
 			try
 			{
-				ITerminalsGroup hostTerminalsGroup =  PluginContext.Operations.GetHostTerminalsGroup();
-				return hostTerminalsGroup?.Id;
+				return PluginContext.Operations.GetHostTerminalsGroup()?.Id;
 			}
 			catch
 			{
@@ -635,13 +634,13 @@ namespace Brarovo.Front.Api.Arrivals.Services
 
 			try
 			{
-				var arrivalsScreen = Process.GetProcessesByName("arrivalsScreen");
-				if (arrivalsScreen.Length == 0)
+				var arrivalsScreenProcesses = Process.GetProcessesByName("arrivalsScreen");
+				if (arrivalsScreenProcesses.Length == 0)
 				{
 					PluginContext.Log.Warn("arrivalsScreen.exe is not running");
 					return;
 				}
-				Process currentProcess = arrivalsScreen[0];
+				Process arrivalsScreenProcess = arrivalsScreenProcesses[0];
 
 				// Bytes to MB. Example: 8589934592 gives 8192Mb.
 				ulong installedMemory = MemoryStatus.CreateInstance().TotalPhys;
@@ -650,7 +649,7 @@ namespace Brarovo.Front.Api.Arrivals.Services
 
 				PluginContext.Log.Info($"{method} LogPerf:cpu NextValue: {cpuCounter.NextValue()}");
 				PluginContext.Log.Info(
-					$"{method} LogPerf:CPU {cpuCounter.NextValue()} / ArrivalsScreenProcess:{currentProcess.WorkingSet64} / totalRAM:{installedMemory / 1024 / 1024}Mb / freeRAM:{ramCounter.NextValue()}Mb");
+					$"{method} LogPerf:CPU {cpuCounter.NextValue()} / ArrivalsScreenProcess:{arrivalsScreenProcess.WorkingSet64} / totalRAM:{installedMemory / 1024 / 1024}Mb / freeRAM:{ramCounter.NextValue()}Mb");
 			}
 			catch (Exception ex)
 			{

@@ -67,8 +67,8 @@ namespace Brarovo.Front.Api.Arrivals.Services.OrderSelection
             foreach (var pair in selection.Decisions)
             {
                 // заказ с уже встреченным ключом учитывается один раз
-                var publicNames = OrderLogText.Key(pair.Key);
-                if (current.ContainsKey(publicNames))
+                var orderKey = OrderLogText.Key(pair.Key);
+                if (current.ContainsKey(orderKey))
                 {
                     continue;
                 }
@@ -76,8 +76,8 @@ namespace Brarovo.Front.Api.Arrivals.Services.OrderSelection
                 // Orders are matched across passes by OrderLogText.Key, not by reference.
                 var change = new Change(
                     pair.Key, pair.Value,
-                    previous != null && previous.TryGetValue(publicNames, out var was) ? was : null);
-                current[publicNames] = change.Key;
+                    previous != null && previous.TryGetValue(orderKey, out var was) ? was : null);
+                current[orderKey] = change.Key;
                 if (change.Key != change.WasKey)
                 {
                     changes.Add(change);

@@ -50,8 +50,8 @@ namespace Brarovo.Front.Api.Arrivals.Services.OrderSelection
 		internal static OrderDecision Decide(ScreenSettingsRequest display, Order order, string kitchenStatus, string balancerStatus)
 		{
 			var decision = new OrderDecision();
-			checkElements(display, display.Areas, order, kitchenStatus, balancerStatus, decision, decision.Areas);
-			checkElements(display, display.Popups, order, kitchenStatus, balancerStatus, decision, decision.Popups);
+			CheckElements(display, display.Areas, order, kitchenStatus, balancerStatus, decision, decision.Areas);
+			CheckElements(display, display.Popups, order, kitchenStatus, balancerStatus, decision, decision.Popups);
 			return decision;
 		}
 
@@ -66,16 +66,16 @@ namespace Brarovo.Front.Api.Arrivals.Services.OrderSelection
 
 			foreach (ScreenSettingsRequest display in displays)
 			{
-				OrderDecision screen = Decide(display, order, kitchenStatus, balancerStatus);
-				if (screen.IsShown) return true;
+				OrderDecision decision = Decide(display, order, kitchenStatus, balancerStatus);
+				if (decision.IsShown) return true;
 				// Rejections are collected only from screens checked before the first one that
 				// shows the order, so on a true result the list may be partial.
-				rejections.Add(new KeyValuePair<string, OrderRejection>(display.DisplayId, screen.Rejection));
+				rejections.Add(new KeyValuePair<string, OrderRejection>(display.DisplayId, decision.Rejection));
 			}
 			return false;
 		}
 
-		private static void checkElements(ScreenSettingsRequest display, List<ElementFilter> elements, Order order, string kitchenStatus, string balancerStatus, OrderDecision decision, List<string> accepted)
+		private static void CheckElements(ScreenSettingsRequest display, List<ElementFilter> elements, Order order, string kitchenStatus, string balancerStatus, OrderDecision decision, List<string> accepted)
 		{
 			foreach (ElementFilter element in elements ?? Enumerable.Empty<ElementFilter>())
 			{

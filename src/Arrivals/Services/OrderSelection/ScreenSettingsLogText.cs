@@ -15,33 +15,33 @@ namespace Brarovo.Front.Api.Arrivals.Services.OrderSelection
 		{
 			var changes = new List<string>
 			{
-				count("areas", previous?.Areas?.Count, current.Areas?.Count ?? 0),
-				count("popups", previous?.Popups?.Count, current.Popups?.Count ?? 0),
+				Count("areas", previous?.Areas?.Count, current.Areas?.Count ?? 0),
+				Count("popups", previous?.Popups?.Count, current.Popups?.Count ?? 0),
 				"terminalGroups " + (current.TerminalGroups?.Count ?? 0),
 				"orderTypeFilter " + (current.OrderTypeFilter?.Count ?? 0),
 				"queues " + (current.Queues?.TypeCodes?.Count > 0 ? "on" : "off"),
-				"display types=" + mode(current.OrderTypes) + " sources=" + mode(current.Sources) + " tables=" + mode(current.Tables),
-				"externalNumber " + externalNumber(current.ExternalOrderNumberSources)
+				"display types=" + Mode(current.OrderTypes) + " sources=" + Mode(current.Sources) + " tables=" + Mode(current.Tables),
+				"externalNumber " + ExternalNumber(current.ExternalOrderNumberSources)
 			};
 			return "[screen] display=" + current.DisplayId + " settings changed: " + string.Join(", ", changes)
-				+ "; areas: " + elements(current.Areas)
-				+ "; popups: " + elements(current.Popups);
+				+ "; areas: " + Elements(current.Areas)
+				+ "; popups: " + Elements(current.Popups);
 		}
 
-		private static string count(string name, int? previous, int current)
+		private static string Count(string name, int? previous, int current)
 		{
 			// Previous 2 and current 3 give "areas 2 -> 3"; an unknown or equal previous gives
 			// just "areas 3".
 			return previous.HasValue && previous != current ? name + " " + previous + " -> " + current : name + " " + current;
 		}
 
-		private static string mode(ValueFilter filter)
+		private static string Mode(ValueFilter filter)
 		{
 			// A missing filter logs "-", otherwise the lowercased mode name.
 			return filter == null ? "-" : filter.Mode.ToString().ToLowerInvariant();
 		}
 
-		private static string externalNumber(List<ExternalNumberSourceSetting> sources)
+		private static string ExternalNumber(List<ExternalNumberSourceSetting> sources)
 		{
 			// A null list, or any source with Id -3, logs "all"; otherwise names are listed,
 			// falling back to the Id, and "-" is logged when none remain.
@@ -53,7 +53,7 @@ namespace Brarovo.Front.Api.Arrivals.Services.OrderSelection
 			return names.Count == 0 ? "-" : LogText.List(names);
 		}
 
-		private static string elements(List<ElementFilter> elements)
+		private static string Elements(List<ElementFilter> elements)
 		{
 			List<string> formatted = (elements ?? new List<ElementFilter>())
 				.Where(element => element != null)

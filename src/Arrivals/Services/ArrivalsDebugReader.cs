@@ -5,7 +5,7 @@ using Brarovo.Front.Api.Arrivals.Models;
 
 namespace Brarovo.Front.Api.Arrivals.Services
 {
-	public static class ArrivalsDubugReader
+	public static class ArrivalsDebugReader
 	{
 		/// <summary>
 		/// Any failure, including a blank path, missing file or bad JSON, is logged as a warning

@@ -14,7 +14,7 @@ namespace Brarovo.Front.Api.Arrivals.Services {
         }
     }
 
-    public static class ArrivalsDubugReader {
+    public static class ArrivalsDebugReader {
         public static ArrivalsScreen ReadOrders(string path = "C:/test/orders.txt") {
             try {
                 if (string.IsNullOrWhiteSpace(path)) {

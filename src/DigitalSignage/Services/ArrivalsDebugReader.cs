@@ -10,7 +10,7 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
     /// Reads the screen or terminal settings from local JSON files. A missing file throws
     /// FileNotFoundException instead of returning null.
     /// </summary>
-    public static class ArrivalsDubugReader
+    public static class ArrivalsDebugReader
     {
         /// <summary>
         /// The default path is the same one NotifiersService uses when DEBUG_PLUGIN is "true".
