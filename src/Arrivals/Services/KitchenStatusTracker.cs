@@ -9,6 +9,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Brarovo.Front.Api.Data.Assortment;
+using Brarovo.Front.Api.Data.Kitchen;
+using Brarovo.Front.Api.Data.Orders;
 
 namespace Brarovo.Front.Api.Arrivals.Services
 {
@@ -95,14 +98,14 @@ namespace Brarovo.Front.Api.Arrivals.Services
         /// base order.
         /// </summary>
         public static KitchenOrderStatusSnapshot Capture(
-            Brarovo.Front.Api.Data.Kitchen.IKitchenOrder kitchenOrder,
+            IKitchenOrder kitchenOrder,
             bool packedStatusOnCookingEnabled,
             string notShownReason,
-            Brarovo.Front.Api.Data.Orders.IOrder baseOrder = null)
+            IOrder baseOrder = null)
         {
             var items = new List<KitchenItemStatusSnapshot>();
             var index = 0;
-            foreach (var item in kitchenOrder.Items ?? new Brarovo.Front.Api.Data.Kitchen.IKitchenOrderCookingItem[0])
+            foreach (var item in kitchenOrder.Items ?? new IKitchenOrderCookingItem[0])
             {
                 // The key is computed before the skip, so the positional index counts null and
                 // deleted entries too: with items [null, X] and X having an empty Id, X's key is
@@ -209,14 +212,14 @@ namespace Brarovo.Front.Api.Arrivals.Services
         /// A product item uses Name before KitchenName and appends the size name when present.
         /// Other item types, or items with no name, return null, which Shorten renders as "?".
         /// </summary>
-        private static string GetItemName(Brarovo.Front.Api.Data.Kitchen.IKitchenOrderCookingItem item)
+        private static string GetItemName(IKitchenOrderCookingItem item)
         {
             string name = null;
-            if (item is Brarovo.Front.Api.Data.Kitchen.IKitchenOrderProductItem productItem)
+            if (item is IKitchenOrderProductItem productItem)
             {
                 name = productItem.Product?.Name ?? productItem.Product?.KitchenName;
             }
-            else if (item is Brarovo.Front.Api.Data.Kitchen.IKitchenOrderCompoundItem compoundItem)
+            else if (item is IKitchenOrderCompoundItem compoundItem)
             {
                 // A single-component compound is named by its component, a two-component one by its template.
                 name = compoundItem.SecondaryComponent == null
@@ -237,12 +240,12 @@ namespace Brarovo.Front.Api.Arrivals.Services
         /// A compound item uses its primary component's product; without a CookingPlaceType name,
         /// the item's Kitchen name is used.
         /// </summary>
-        private static string GetCookingPlace(Brarovo.Front.Api.Data.Kitchen.IKitchenOrderCookingItem item)
+        private static string GetCookingPlace(IKitchenOrderCookingItem item)
         {
-            Brarovo.Front.Api.Data.Assortment.IProduct product = null;
-            if (item is Brarovo.Front.Api.Data.Kitchen.IKitchenOrderProductItem productItem)
+            IProduct product = null;
+            if (item is IKitchenOrderProductItem productItem)
                 product = productItem.Product;
-            else if (item is Brarovo.Front.Api.Data.Kitchen.IKitchenOrderCompoundItem compoundItem)
+            else if (item is IKitchenOrderCompoundItem compoundItem)
                 product = compoundItem.PrimaryComponent?.Product;
             var cookingPlace = product?.CookingPlaceType?.Name;
             return !string.IsNullOrWhiteSpace(cookingPlace) ? cookingPlace : item.Kitchen?.Name;
