@@ -143,9 +143,9 @@ namespace Brarovo.Front.Api.Arrivals.Services
             }
         }
 
-        internal static KitchenOrderData GetData(Guid OrderId)
+        internal static KitchenOrderData GetData(Guid orderId)
         {
-            Data.TryGetValue(OrderId, out var data);
+            Data.TryGetValue(orderId, out var data);
             return data;
         }
 

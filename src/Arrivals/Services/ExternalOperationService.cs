@@ -129,7 +129,7 @@ namespace Brarovo.Front.Api.Arrivals.Services
 
             // Code, OrderId and KitchenOrderId may be null; they are logged as empty strings but
             // passed to Play unchanged.
-            var displayCode = request?.Code;
+            var displayCode = request.Code;
             PluginContext.Log.Info(
                 "ExternalOperation PlaySound: parsed " +
                 $"SoundFilePath={path}, displayCode={displayCode ?? string.Empty}, orderId={request.OrderId ?? string.Empty}, kitchenOrderId={request.KitchenOrderId ?? string.Empty}, caller={ctx.callerName}, moduleId={ctx.moduleId}, terminalId={ctx.terminalId}");

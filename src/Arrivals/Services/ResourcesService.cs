@@ -12,8 +12,6 @@ namespace Brarovo.Front.Api.Arrivals.Services
 {
     using System.Net.Http;
     using System.Text;
-    using System.Threading;
-    using System.Threading.Tasks;
     
     public class ResourcesService : IResourcesService
     {
@@ -57,11 +55,11 @@ namespace Brarovo.Front.Api.Arrivals.Services
                 .Select(uri => (ResourceUri: uri, FileName: ResolveUriToFileName(uri)))
                 .ToArray();
 
-            foreach (var (ResourceUri, FileName) in resources)
+            foreach (var (resourceUri, fileName) in resources)
             {
                 try
                 {
-                    await AddResource(ResourceUri, FileName);
+                    await AddResource(resourceUri, fileName);
                 }
                 catch (Exception)
                 {

@@ -1,8 +1,6 @@
 using System;
-using System.Collections.Concurrent;
 using System.Threading.Tasks;
 using Brarovo.Front.Api.Arrivals.Log;
-using Brarovo.Front.Api.Arrivals.Models;
 using Brarovo.Front.Api.Arrivals.Services.Contracts;
 using Brarovo.Front.Api.CloudApi.Client;
 

@@ -328,7 +328,7 @@ namespace Brarovo.Front.Api.Arrivals.Services
 
             // Show and Hide both send their values, so the filter mode itself is not passed on.
             return filter.Mode == FilterMode.Any
-                ? new List<string> { "notUse" }
+                ? new List<string> { SoundFilterModes.NotUse }
                 : CopyList(filter.Values);
         }
 
@@ -369,11 +369,11 @@ namespace Brarovo.Front.Api.Arrivals.Services
             switch (filter?.Mode)
             {
                 case FilterMode.Show:
-                    return "showTables";
+                    return SoundFilterModes.ShowTables;
                 case FilterMode.Hide:
-                    return "hideTables";
+                    return SoundFilterModes.HideTables;
                 default:
-                    return "notUse";
+                    return SoundFilterModes.NotUse;
             }
         }
 
