@@ -44,7 +44,7 @@ namespace Brarovo.Front.Api.Arrivals
             // This must run before the hosts are built, because Startup.ConfigureServices reads
             // AppSettingsInstance.
             AppSettingsInstance = Settings.AppSettingsProvider.Load(PluginContext.Integration.GetConfigsDirectoryPath());
-            PluginContext.Log.Info($"Plugin settings loaded: " +
+            PluginContext.Log.Info("Plugin settings loaded: " +
                 $"ServiceAddress={AppSettingsInstance.ServiceAddress}, " +
                 $"LegacyServiceAddress={AppSettingsInstance.LegacyServiceAddress}, " +
                 $"LogDebug={AppSettingsInstance.LogDebug}");

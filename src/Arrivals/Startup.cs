@@ -141,10 +141,10 @@ namespace Brarovo.Front.Api.Arrivals {
                 // позволяет в случае перезапуска Web.Api путем вызова метода OnFrontInit, удалить старые секреты
                 var cloudContextService = app.ApplicationServices.GetRequiredService<CloudContext>();
                 cloudContextService.Dispose();
-                var plg = new CloudServiceFactory(app.ApplicationServices);
+                var factory = new CloudServiceFactory(app.ApplicationServices);
                 try
                 {
-                    cloudContextService.Register(plg);
+                    cloudContextService.Register(factory);
                     cloudContextRegistered = true;
                     PluginContext.Log.Info("CloudContext registered.");
                 }

@@ -493,7 +493,7 @@ namespace Brarovo.Front.Api.Arrivals.Services
             var now = DateTime.UtcNow;
             if (now - _lastInvalidateTime < InvalidateCooldown)
             {
-                PluginContext.Log.Warn($"[OrderCache] Invalidate skipped: cooldown active, " +
+                PluginContext.Log.Warn("[OrderCache] Invalidate skipped: cooldown active, " +
                     $"last invalidate was {(now - _lastInvalidateTime).TotalSeconds:F1}s ago");
                 return;
             }

@@ -27,7 +27,7 @@ namespace Brarovo.Front.Api.Arrivals.Storage
         {
             try
             {
-                PluginContext.Log.Info($"FileDataContext.Initialize()");
+                PluginContext.Log.Info("FileDataContext.Initialize()");
                 fileLock.EnterWriteLock();
                 if (File.Exists(dataFilePath))
                 {
@@ -45,7 +45,7 @@ namespace Brarovo.Front.Api.Arrivals.Storage
             finally
             {
                 fileLock.ExitWriteLock();
-                PluginContext.Log.Info($"FileDataContext.Initialize() complete.");
+                PluginContext.Log.Info("FileDataContext.Initialize() complete.");
             }
         }
 
